@@ -230,6 +230,13 @@ namespace VanillaFix
             return s_gameVersion > 0 && s_gameVersion >= major * 1000000 + minor * 1000 + patch;
         }
 
+        // True for a live object: false for null or a Unity object that has been destroyed.
+        public static bool Alive(object o)
+        {
+            // The cast makes the test use Unity's equality, which also catches destroyed objects.
+            return o is UnityEngine.Object ? (UnityEngine.Object)o != null : o != null;
+        }
+
         // The game's local Player, or null outside a world.
         public static Component LocalPlayer()
         {
