@@ -53,6 +53,16 @@ namespace VanillaFix
             m_modules.Add(new GrappleRelease());
             m_modules.Add(new RaidMusic());
             m_modules.Add(new LocationMusicEcho());
+            m_modules.Add(new LocationLoadGrace());
+            m_modules.Add(new ChestFinder());
+            m_modules.Add(new AutoOutfit());
+            m_modules.Add(new IndoorSnow());
+            m_modules.Add(new HdTerrainLanguage());
+            m_modules.Add(new ArmorLights());
+            m_modules.Add(new SmelterSync());
+            m_modules.Add(new FullContainerView());
+            m_modules.Add(new CloseUpView());
+            m_modules.Add(new StoneDreams());
 
             // Renumbering goes first because the raised defaults name the two-digit sections. Both
             // run before Bind, so entries read the rewritten file.

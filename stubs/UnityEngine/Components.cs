@@ -161,7 +161,7 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        public static readonly Dictionary<int, float> s_globalFloats = new Dictionary<int, float>();
+        internal static readonly Dictionary<int, float> s_globalFloats = new Dictionary<int, float>();
         public Shader(string name) { this.name = name; }
         public static int PropertyToID(string name)
         {
@@ -263,7 +263,8 @@ namespace UnityEngine
 
     public static class AudioSettings
     {
-        static AudioConfiguration s_config = new AudioConfiguration { numRealVoices = 32, numVirtualVoices = 512, sampleRate = 48000 };
+        internal static readonly AudioConfiguration s_default = new AudioConfiguration { numRealVoices = 32, numVirtualVoices = 512, sampleRate = 48000 };
+        internal static AudioConfiguration s_config = s_default;
         public static AudioConfiguration GetConfiguration() { return s_config; }
         // As in Unity, a reset stops every playing sound.
         public static bool Reset(AudioConfiguration config)
