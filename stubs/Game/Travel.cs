@@ -1,0 +1,154 @@
+// Stand-in for the game: travel and loading (teleports, ships, status effects, location pieces, the world generator, the minimap, weather, dream videos).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Character
+{
+    public float m_health;
+    public SEMan m_seman = new SEMan();
+    // The messages shown to this character, in order.
+    public readonly List<string> m_messages = new List<string>();
+
+    public float GetHealth() { return m_health; }
+    public void SetHealth(float health) { m_health = health; }
+    public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon, bool priority) { m_messages.Add(msg); }
+}
+
+public partial class Player
+{
+    public bool m_teleporting;
+    public Vector3 m_teleportFromPos;
+    public Vector3 m_teleportTargetPos;
+    public float m_stamina;
+    public float m_eitr;
+    public float m_guardianPowerCooldown;
+
+    public bool IsTeleporting() { return m_teleporting; }
+}
+
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+}
+
+public partial class Game : MonoBehaviour
+{
+    public static Game instance { get; set; }
+    // How often the unused resources were collected.
+    public int m_collections;
+
+    public void CollectResources(bool displayMessage) { m_collections++; }
+}
+
+public partial class Ship : MonoBehaviour
+{
+    // The ship the local player is on, or null.
+    public static Ship s_localShip;
+
+    public static Ship GetLocalShip() { return s_localShip; }
+}
+
+public partial class SEMan
+{
+    public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+}
+
+public partial class StatusEffect : ScriptableObject
+{
+    public float m_ttl;
+    public float m_time;
+}
+
+public partial class SE_Poison : StatusEffect { }
+
+public partial class Heightmap : MonoBehaviour
+{
+    public enum Biome { None = 0, Meadows = 1, AshLands = 32, DeepNorth = 64, Ocean = 256 }
+}
+
+// Registers itself in s_allInstances while it lives, created at the time of its Awake.
+public partial class WearNTear : MonoBehaviour
+{
+    public static List<WearNTear> s_allInstances = new List<WearNTear>();
+    public float m_createTime;
+    public bool m_addPreSnow;
+    public Heightmap m_heightmap;
+    public Heightmap.Biome m_biome;
+    public float m_lavaValue;
+    public float m_lavaTimer;
+
+    void Awake() { m_createTime = Time.time; s_allInstances.Add(this); }
+    void OnDestroy() { s_allInstances.Remove(this); }
+}
+
+// Biome and ground height at a point (x, z) come from the functions a host sets.
+public partial class WorldGenerator
+{
+    public static WorldGenerator instance { get; set; }
+    public Func<float, float, Heightmap.Biome> m_biomeAt;
+    public Func<float, float, float> m_heightAt;
+
+    public Heightmap.Biome GetBiome(Vector3 point) { return m_biomeAt == null ? Heightmap.Biome.None : m_biomeAt(point.x, point.z); }
+    public float GetHeight(float x, float z) { return m_heightAt == null ? 0f : m_heightAt(x, z); }
+}
+
+// Registers itself in s_allLocations while it lives.
+public partial class Location : MonoBehaviour
+{
+    public static List<Location> s_allLocations = new List<Location>();
+    public Transform m_interiorTransform;
+    public bool m_useCustomInteriorTransform;
+
+    void Awake() { s_allLocations.Add(this); }
+    void OnDestroy() { s_allLocations.Remove(this); }
+}
+
+public partial class Teleport : MonoBehaviour { }
+
+// The explored map: one bit a pixel, row by row, m_textureSize pixels wide.
+public partial class Minimap : MonoBehaviour
+{
+    public static Minimap instance { get; set; }
+    public float m_exploreRadius;
+    public BitArray m_explored;
+    public float m_pixelSize;
+    public int m_textureSize;
+    public Texture2D m_fogTexture;
+
+    // Marks a pixel explored; true when it was not explored before.
+    public bool Explore(int x, int y)
+    {
+        int i = y * m_textureSize + x;
+        if (m_explored[i]) return false;
+        m_explored[i] = true;
+        return true;
+    }
+}
+
+public partial class EnvSetup
+{
+    public string m_name;
+}
+
+public partial class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance { get; set; }
+    public EnvSetup m_currentEnv;
+
+    public EnvSetup GetCurrentEnvironment() { return m_currentEnv; }
+}
+
+public partial class CinematicsManager : MonoBehaviour
+{
+    public class VideoEntry
+    {
+        public string m_name;
+    }
+
+    public static CinematicsManager s_instance;
+    // The dream video to play at the next sleep.
+    public static string m_dreamCinematic;
+    public List<VideoEntry> m_videos = new List<VideoEntry>();
+}
