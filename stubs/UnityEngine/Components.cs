@@ -228,8 +228,8 @@ namespace UnityEngine
 
     public class AudioListener : Behaviour { }
 
-    // Keeps clip, position, volume and playing state; the position only moves when a host or the
-    // plug-in sets it.
+    // Keeps clip, position, volume and playing state; a playing source's position moves on with each
+    // frame's time, round the clip if it loops, and one that reaches the end stops.
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
@@ -252,6 +252,12 @@ namespace UnityEngine
         public void Play() { m_playing = true; }
         public void Stop() { m_playing = false; m_samples = 0; }
         public void Pause() { m_playing = false; }
+        internal void Advance(float dt)
+        {
+            if (!m_playing || clip == null || clip.samples <= 0) return;
+            m_samples += (int)Math.Round(dt * clip.frequency);
+            if (m_samples >= clip.samples) { if (loop) m_samples %= clip.samples; else Stop(); }
+        }
     }
 
     public struct AudioConfiguration

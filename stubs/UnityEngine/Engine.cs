@@ -51,8 +51,8 @@ namespace UnityEngine
 
     public static class Host
     {
-        // Advances Time by the delta and walks the player loop once; the key presses since the
-        // last frame count as "down" for this frame only.
+        // Advances Time and the playing sounds by the delta and walks the player loop once; the key
+        // presses since the last frame count as "down" for this frame only.
         public static void RunFrame(float deltaTime)
         {
             Time.frameCount++;
@@ -61,6 +61,7 @@ namespace UnityEngine
             Time.realtimeSinceStartup += deltaTime;
             Time.deltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
             Time.time += Time.deltaTime;
+            foreach (AudioSource s in Object.FindObjectsOfType<AudioSource>()) s.Advance(deltaTime);
             Walk(LowLevel.PlayerLoop.GetCurrentPlayerLoop());
             Input.s_down.Clear();
         }
