@@ -1,5 +1,4 @@
-// Stand-in for the game: sound effects, the audio and music managers, raids' music, location music
-// and the networked objects and zones it is found through.
+// Stand-in for the game: sound effects, the audio and music managers, raids' music and location music.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -22,7 +21,6 @@ public partial class AudioMan : MonoBehaviour
 }
 
 public partial class ShipEffects : MonoBehaviour { }
-public partial class GrapplingPoint : MonoBehaviour { }
 
 public partial class MusicMan : MonoBehaviour
 {
@@ -63,54 +61,3 @@ public partial class MusicLocation : MonoBehaviour
     }
 }
 
-public partial class Location : MonoBehaviour
-{
-    public static readonly List<Location> s_allLocations = new List<Location>();
-}
-
-public partial class ZNetView : MonoBehaviour { }
-
-public partial class ZNetScene : MonoBehaviour
-{
-    public static ZNetScene instance { get; set; }
-    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
-    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-}
-
-public partial class ZDO
-{
-    public int m_prefab;
-    public Vector3 m_position;
-    public readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
-
-    public int GetPrefab() { return m_prefab; }
-    public Vector3 GetPosition() { return m_position; }
-    public float GetFloat(int hash, float defaultValue) { float v; return m_floats.TryGetValue(hash, out v) ? v : defaultValue; }
-    public long GetLong(int hash, long defaultValue) { long v; return m_longs.TryGetValue(hash, out v) ? v : defaultValue; }
-    public void Set(int hash, float value) { m_floats[hash] = value; }
-    public void Set(int hash, long value) { m_longs[hash] = value; }
-}
-
-public partial class ZDOMan
-{
-    public static ZDOMan instance { get; set; }
-    public List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.Width * ZoneSystem.Width];
-}
-
-public partial class ZoneSystem : MonoBehaviour
-{
-    // Zones -Half to Half on each axis, row by row; a zone outside them has no index.
-    public const int Half = 16, Width = 2 * Half + 1;
-
-    public struct SectorIndex
-    {
-        public uint Sector;
-    }
-
-    public static SectorIndex SectorToIndex(int x, int z)
-    {
-        bool inside = x >= -Half && x <= Half && z >= -Half && z <= Half;
-        return new SectorIndex { Sector = inside ? (uint)((z + Half) * Width + x + Half) : uint.MaxValue };
-    }
-}

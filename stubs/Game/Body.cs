@@ -7,7 +7,7 @@ public partial class Character
 {
     public ZSyncAnimation m_zanim;
     public Animator m_animator;
-    public SEMan m_seman;
+    public SEMan m_seman = new SEMan();
     public Collider m_collider;
 }
 
@@ -77,7 +77,7 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name)
     {
-        return m_prefabs.Find(p => p.name == name);
+        return m_prefabs.Find(p => p != null && p.name == name);
     }
 }
 

@@ -40,7 +40,7 @@ public partial class Terminal : MonoBehaviour
         {
             return false;
         }
-        command.action(new ConsoleEventArgs { ArgsAll = space < 0 ? "" : line.Substring(space + 1) });
+        command.action(new ConsoleEventArgs { ArgsAll = space < 0 ? "" : line.Substring(space + 1), Context = this });
         return true;
     }
 }
@@ -59,28 +59,6 @@ public partial class Chat : Terminal
 public partial class Talker : MonoBehaviour
 {
     public enum Type { Normal }
-}
-
-public partial class EffectArea : MonoBehaviour
-{
-    [System.Flags]
-    public enum Type { PlayerBase = 4 }
-
-    public Type m_type;
-
-    // The first area of the type whose collider is within the radius of the point.
-    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius)
-    {
-        foreach (EffectArea area in FindObjectsOfType<EffectArea>())
-        {
-            Collider c = area.GetComponent<Collider>();
-            if ((area.m_type & type) != 0 && c != null && c.enabled && (c.ClosestPoint(p) - p).sqrMagnitude <= radius * radius)
-            {
-                return area;
-            }
-        }
-        return null;
-    }
 }
 
 public partial class Piece : MonoBehaviour
@@ -121,7 +99,6 @@ public partial class Container : MonoBehaviour
     }
 }
 
-public partial class Ship : MonoBehaviour { }
 public partial class Vagon : MonoBehaviour { }
 public partial class Incinerator : MonoBehaviour { }
 
@@ -137,17 +114,12 @@ public partial class Inventory
 
 public partial class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
-
     public partial class ItemData
     {
         public enum ItemType { Material, Customization }
 
-        public SharedData m_shared = new SharedData();
-
         public partial class SharedData
         {
-            public string m_name;
             public ItemType m_itemType;
         }
     }
@@ -157,24 +129,6 @@ public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance { get; set; }
     public List<GameObject> m_items = new List<GameObject>();
-}
-
-public partial class Localization
-{
-    public static Localization instance { get; set; }
-    public string m_language = "English";
-    public Dictionary<string, string> m_translations = new Dictionary<string, string>();
-
-    public string Localize(string text)
-    {
-        string translated;
-        return m_translations.TryGetValue(text, out translated) ? translated : text;
-    }
-
-    public string GetSelectedLanguage()
-    {
-        return m_language;
-    }
 }
 
 public partial class Character

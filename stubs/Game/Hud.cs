@@ -204,7 +204,6 @@ public partial class MessageHud : MonoBehaviour
 
 public partial class Minimap : MonoBehaviour
 {
-    public static Minimap m_instance;
     public TMP_Text m_biomeNameSmall;
 }
 
@@ -217,15 +216,15 @@ public partial class ZInput
 
 public partial class Localization
 {
-    public static Localization m_instance;
+    public static Localization instance { get; set; }
     public string m_language = "English";
-    // Translations by word, without the leading '$'.
+    // Translations by $word.
     public Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     // Each $word with a translation is replaced by it; other text stays as it is.
     public string Localize(string text)
     {
-        return Regex.Replace(text, @"\$\w+", m => { string s; return m_translations.TryGetValue(m.Value.Substring(1), out s) ? s : m.Value; });
+        return Regex.Replace(text, @"\$\w+", m => { string s; return m_translations.TryGetValue(m.Value, out s) ? s : m.Value; });
     }
     public string GetSelectedLanguage() { return m_language; }
 }

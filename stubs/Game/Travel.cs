@@ -6,12 +6,9 @@ using UnityEngine;
 
 public partial class Character
 {
-    public float m_health;
-    public SEMan m_seman = new SEMan();
     // The messages shown to this character, in order.
     public readonly List<string> m_messages = new List<string>();
 
-    public float GetHealth() { return m_health; }
     public void SetHealth(float health) { m_health = health; }
     public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon, bool priority) { m_messages.Add(msg); }
 }
@@ -50,28 +47,16 @@ public partial class Ship : MonoBehaviour
     public static Ship GetLocalShip() { return s_localShip; }
 }
 
-public partial class SEMan
-{
-    public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-}
-
-public partial class StatusEffect : ScriptableObject
-{
-    public float m_ttl;
-    public float m_time;
-}
-
 public partial class SE_Poison : StatusEffect { }
 
 public partial class Heightmap : MonoBehaviour
 {
-    public enum Biome { None = 0, Meadows = 1, AshLands = 32, DeepNorth = 64, Ocean = 256 }
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 }
 
-// Registers itself in s_allInstances while it lives, created at the time of its Awake.
+// Created at the time of its Awake.
 public partial class WearNTear : MonoBehaviour
 {
-    public static List<WearNTear> s_allInstances = new List<WearNTear>();
     public float m_createTime;
     public bool m_addPreSnow;
     public Heightmap m_heightmap;
@@ -79,8 +64,7 @@ public partial class WearNTear : MonoBehaviour
     public float m_lavaValue;
     public float m_lavaTimer;
 
-    void Awake() { m_createTime = Time.time; s_allInstances.Add(this); }
-    void OnDestroy() { s_allInstances.Remove(this); }
+    void Awake() { m_createTime = Time.time; }
 }
 
 // Biome and ground height at a point (x, z) come from the functions a host sets.
@@ -94,15 +78,12 @@ public partial class WorldGenerator
     public float GetHeight(float x, float z) { return m_heightAt == null ? 0f : m_heightAt(x, z); }
 }
 
-// Registers itself in s_allLocations while it lives.
 public partial class Location : MonoBehaviour
 {
-    public static List<Location> s_allLocations = new List<Location>();
+    public static readonly List<Location> s_allLocations = new List<Location>();
     public Transform m_interiorTransform;
     public bool m_useCustomInteriorTransform;
 
-    void Awake() { s_allLocations.Add(this); }
-    void OnDestroy() { s_allLocations.Remove(this); }
 }
 
 public partial class Teleport : MonoBehaviour { }

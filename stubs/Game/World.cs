@@ -54,7 +54,7 @@ public static partial class ZDOVars
 // The network objects of the world, listed by the sector (zone) they lie in.
 public partial class ZDOMan
 {
-    public static ZDOMan s_instance;
+    public static ZDOMan instance { get; set; }
     public List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.c_width * ZoneSystem.c_width];
 
     public ZDO GetZDO(ZDOID id)
@@ -87,7 +87,7 @@ public partial class ZoneSystem : MonoBehaviour
 // The world clock counts up with game time.
 public partial class ZNet : MonoBehaviour
 {
-    public static ZNet s_instance;
+    public static ZNet instance { get; set; }
     public double m_netTime;
     public Vector3 m_referencePosition;
 
@@ -106,14 +106,8 @@ public partial class ZNetView : MonoBehaviour
 // The loaded copies of network objects, and the prefabs by name hash.
 public partial class ZNetScene : MonoBehaviour
 {
-    public static ZNetScene s_instance;
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-}
-
-public partial class Location : MonoBehaviour
-{
-    public static List<Location> s_allLocations = new List<Location>();
 }
 
 public partial class CreatureSpawner : MonoBehaviour { }
@@ -152,11 +146,6 @@ public partial class EffectArea : MonoBehaviour
                 return a;
         return null;
     }
-}
-
-public partial class Character
-{
-    public Collider m_collider;
 }
 
 public partial class Player

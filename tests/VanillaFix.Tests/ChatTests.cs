@@ -21,7 +21,10 @@ namespace VanillaFix.Tests
                 Item("Stone");
                 var area = new GameObject("Base").AddComponent<EffectArea>();
                 area.m_type = EffectArea.Type.PlayerBase;
-                area.gameObject.AddComponent<SphereCollider>().radius = 25f;
+                var zone = area.gameObject.AddComponent<SphereCollider>();
+                zone.radius = 25f;
+                area.m_collider = zone;
+                EffectArea.s_allAreas.Add(area);
                 Chest(new Vector3(3f, 0f, 4f), 0, wood);
                 Chest(new Vector3(-1f, 0f, 1f), 99, wood);   // nearer, but not the player's to open
                 w.Frames(2);

@@ -38,8 +38,8 @@ namespace VanillaFix.Tests
         {
             using (var w = new World())
             {
-                Localization.m_instance = new Localization();
-                Localization.m_instance.m_translations["item_bronze"] = "Bronze";
+                Localization.instance = new Localization();
+                Localization.instance.m_translations["$item_bronze"] = "Bronze";
                 var gui = Gui();
                 var title = gui.m_recipeName = Add<TMP_Text>("Title");
                 gui.m_multiCraftAmount = 5;
@@ -109,7 +109,7 @@ namespace VanillaFix.Tests
         {
             using (var w = new World("[14 - Skill Breakdown]\nEnabled = true\n"))
             {
-                Localization.m_instance = new Localization();
+                Localization.instance = new Localization();
                 var player = Player.m_localPlayer = Add<Player>("Player");
                 player.m_skills = player.gameObject.AddComponent<Skills>();
                 player.m_skills.m_skillData[Skills.SkillType.Swords] = new Skills.Skill { m_level = 50f };
@@ -205,9 +205,9 @@ namespace VanillaFix.Tests
             using (var w = new World("[24 - HD Terrain Language]\nEnabled = true\nLog = true\n"))
             {
                 Chainloader.PluginInfos[guid] = new PluginInfo();
-                Localization.m_instance = new Localization { m_language = "German" };
-                Localization.m_instance.m_translations["biome_deepnorth"] = "Tiefer Norden";
-                var label = (Minimap.m_instance = Add<Minimap>("Minimap")).m_biomeNameSmall = Add<TMP_Text>("Biome");
+                Localization.instance = new Localization { m_language = "German" };
+                Localization.instance.m_translations["$biome_deepnorth"] = "Tiefer Norden";
+                var label = (Minimap.instance = Add<Minimap>("Minimap")).m_biomeNameSmall = Add<TMP_Text>("Biome");
                 label.text = "Tiefer Norden";
                 int flag = Shader.PropertyToID("_InDeepNorth");
                 w.Frames(1);

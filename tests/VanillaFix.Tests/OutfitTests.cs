@@ -24,17 +24,17 @@ namespace VanillaFix.Tests
             foreach (string n in new[] { "Casual", "Winter", "Knight" })
                 ctl._config.Outfits.Add(new OutfitDefinition { Name = n, Default = n == "Casual" });
             ctl.Apply("Casual");
-            ZNet.s_instance = new GameObject("ZNet").AddComponent<ZNet>();
-            ZNet.s_instance.m_worldName = "Home";
-            EnvMan.s_instance = new GameObject("EnvMan").AddComponent<EnvMan>();
-            EnvMan.s_instance.m_day = true;
+            ZNet.instance = new GameObject("ZNet").AddComponent<ZNet>();
+            ZNet.instance.m_worldName = "Home";
+            EnvMan.instance = new GameObject("EnvMan").AddComponent<EnvMan>();
+            EnvMan.instance.m_day = true;
             chat = new GameObject("Chat").AddComponent<Terminal>();
             sword = new GameObject("SwordIron");
             sword.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_sword_iron";
-            ObjectDB.s_instance = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-            ObjectDB.s_instance.m_items.Add(sword);
-            Localization.s_instance = new Localization();
-            Localization.s_instance.m_translations["$item_sword_iron"] = "Iron sword";
+            ObjectDB.instance = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            ObjectDB.instance.m_items.Add(sword);
+            Localization.instance = new Localization();
+            Localization.instance.m_translations["$item_sword_iron"] = "Iron sword";
             return ctl;
         }
 

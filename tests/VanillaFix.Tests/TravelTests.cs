@@ -99,6 +99,7 @@ namespace VanillaFix.Tests
             piece.transform.position = new Vector3(10f, 0f, z);
             piece.m_addPreSnow = true;
             piece.m_createTime = Time.time - age;
+            WearNTear.s_allInstances.Add(piece);
             return piece;
         }
 
@@ -134,6 +135,7 @@ namespace VanillaFix.Tests
         static Transform Exit(string location)
         {
             var loc = new GameObject(location).AddComponent<Location>();
+            Location.s_allLocations.Add(loc);
             loc.transform.position = new Vector3(640f, 5000f, 320f);
             loc.m_interiorTransform = new GameObject("Interior").transform;
             loc.m_interiorTransform.SetParent(loc.transform, false);

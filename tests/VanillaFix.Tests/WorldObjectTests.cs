@@ -37,9 +37,9 @@ namespace VanillaFix.Tests
         {
             using (var w = new World("[02 - Camp Fires]\nLog = true\n"))
             {
-                var scene = ZNetScene.s_instance = Make<ZNetScene>("scene", Vector3.zero);
-                var man = ZDOMan.s_instance = new ZDOMan();
-                var net = ZNet.s_instance = Make<ZNet>("net", Vector3.zero);
+                var scene = ZNetScene.instance = Make<ZNetScene>("scene", Vector3.zero);
+                var man = ZDOMan.instance = new ZDOMan();
+                var net = ZNet.instance = Make<ZNet>("net", Vector3.zero);
                 Player.m_localPlayer = Make<Player>("player", new Vector3(0f, 0f, 40f));
                 scene.m_namedPrefabs[1] = Make<Fireplace>("fire_pit", Vector3.zero).gameObject;
                 scene.m_namedPrefabs[2] = Make<CreatureSpawner>("Spawner_Camp", Vector3.zero).gameObject;
@@ -87,8 +87,8 @@ namespace VanillaFix.Tests
         {
             using (var w = new World("[03 - Ground Item Merging]\nLog = true\n"))
             {
-                ZNet.s_instance = Make<ZNet>("net", Vector3.zero);
-                ZNet.s_instance.m_referencePosition = new Vector3(10f, 0f, 10f);
+                ZNet.instance = Make<ZNet>("net", Vector3.zero);
+                ZNet.instance.m_referencePosition = new Vector3(10f, 0f, 10f);
                 Func<string, Vector3, bool, ItemDrop> drop = (name, p, owned) =>
                 {
                     var d = Make<ItemDrop>(name, p);
