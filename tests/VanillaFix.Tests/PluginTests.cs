@@ -31,8 +31,14 @@ namespace VanillaFix.Tests
                 Assert.Contains("Vanilla Fix 1.11.0 ready. Modules on: Unload After Travel, Camp Fires, Ground Item Merging, Station Range, " +
                     "Fire Warmth, Travel Pause, Multi-Craft Count, Message Below Inventory, Mine Landing, Sound Voices, Grapple Release, " +
                     "Raid Music, Location Music Echo, Location Load Grace, Indoor Snow, Smelter Sync, Sacrificial Stone Dreams", string.Join("\n", w.Log));
-                // In a world with no player and no singletons nothing throws out of a module.
-                Assert.DoesNotContain(w.Log, l => l.Contains("Exception"));
+            }
+            // In a world with no player and no singletons nothing throws out of a module, on or off
+            // by default.
+            using (var w = new World(string.Concat(Sections.Select(s => "[" + s + "]\nEnabled = true\n"))))
+            {
+                w.Frames(600);
+                Assert.Contains(w.Log, l => l.Contains("Modules on: ") && l.Contains("Close-Up View"));
+                Assert.DoesNotContain(w.Log, l => l.Contains("Exception") || l.Contains("switched off"));
             }
         }
 
