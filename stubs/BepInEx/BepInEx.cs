@@ -57,7 +57,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        static GameObject ManagerObject;
 
         // Loads every plug-in class of the given assemblies onto one manager object, in the order
         // found, each with its config under configPath.
@@ -90,7 +90,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     // Every source writes here; each line carries its level and source, as BepInEx's console does.
     public static class Logger
@@ -111,10 +111,7 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public void Log(LogLevel level, object data) { Logger.Write("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
     }
 }

@@ -27,29 +27,24 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be bigger than minValue");
             MinValue = minValue;
@@ -63,7 +58,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) { return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0; }
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
@@ -115,7 +109,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T m_value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description)
@@ -131,8 +124,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                var h = SettingChanged;
-                if (h != null) h(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
@@ -160,8 +151,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler ConfigReloaded;
-        public event EventHandler SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -189,10 +178,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged()
         {
-            if (m_reading) return;
-            var h = SettingChanged;
-            if (h != null) h(this, EventArgs.Empty);
-            if (SaveOnConfigSet) Save();
+            if (!m_reading && SaveOnConfigSet) Save();
         }
 
         public void Reload()
@@ -217,8 +203,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { m_reading = false; }
-            var h = ConfigReloaded;
-            if (h != null) h(this, EventArgs.Empty);
         }
 
         public void Save()

@@ -216,7 +216,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public float intensity = 1f;
-        public float range = 10f;
     }
 
     public class AudioClip : Object
@@ -264,12 +263,11 @@ namespace UnityEngine
     {
         public int numRealVoices;
         public int numVirtualVoices;
-        public int sampleRate;
     }
 
     public static class AudioSettings
     {
-        internal static readonly AudioConfiguration s_default = new AudioConfiguration { numRealVoices = 32, numVirtualVoices = 512, sampleRate = 48000 };
+        internal static readonly AudioConfiguration s_default = new AudioConfiguration { numRealVoices = 32, numVirtualVoices = 512 };
         internal static AudioConfiguration s_config = s_default;
         public static AudioConfiguration GetConfiguration() { return s_config; }
         // As in Unity, a reset stops every playing sound.

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
@@ -43,9 +42,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) { Console.WriteLine(m); }
-        public static void LogWarning(object m) { Console.WriteLine(m); }
-        public static void LogError(object m) { Console.WriteLine(m); }
         public static void LogException(Exception e) { Console.WriteLine(e); }
     }
 
@@ -135,8 +131,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
     }
 
     public static class PlayerLoop

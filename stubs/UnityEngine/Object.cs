@@ -7,9 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     public class Object
     {
@@ -19,7 +17,6 @@ namespace UnityEngine
         string m_name = "";
 
         public virtual string name { get { return m_name; } set { m_name = value ?? ""; } }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() { return m_id; }
 
         static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.m_destroyed; }
@@ -44,11 +41,8 @@ namespace UnityEngine
             else o.m_destroyed = true;
         }
         public static void Destroy(Object o, float delay) { Destroy(o); }
-        public static void DestroyImmediate(Object o) { Destroy(o); }
         public static void DontDestroyOnLoad(Object o) { }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)Instantiate((Object)original, null);
@@ -57,11 +51,10 @@ namespace UnityEngine
             t.rotation = rotation;
             return copy;
         }
-        public static Object Instantiate(Object original) { return Instantiate(original, null); }
 
         // Copies a game object (or a component's game object) with its children; each component's
         // fields are copied, and references into the copied tree point at the copies.
-        public static Object Instantiate(Object original, Transform parent)
+        static Object Instantiate(Object original, Transform parent)
         {
             GameObject src = original is GameObject ? (GameObject)original : ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
@@ -83,11 +76,6 @@ namespace UnityEngine
                 foreach (Component c in go.m_components) if (c is T && c) found.Add((T)(Object)c);
             }
             return found.ToArray();
-        }
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
         }
     }
 
@@ -143,7 +131,6 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && (object)c is Object && (Object)(object)c; }
         public Component[] GetComponents(Type t)
         {
             var list = new List<Component>();
@@ -157,7 +144,6 @@ namespace UnityEngine
             Component[] all = GetComponentsInChildren(t, includeInactive);
             return all.Length > 0 ? all[0] : null;
         }
-        public Component GetComponentInChildren(Type t) { return GetComponentInChildren(t, false); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
         public Component[] GetComponentsInChildren(Type t, bool includeInactive)
         {
@@ -165,14 +151,7 @@ namespace UnityEngine
             Collect(this, t, includeInactive, list);
             return list.ToArray();
         }
-        public Component[] GetComponentsInChildren(Type t) { return GetComponentsInChildren(t, false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return Cast<T>(GetComponentsInChildren(typeof(T), includeInactive)); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            result.Clear();
-            result.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-        public void GetComponentsInChildren<T>(List<T> result) { GetComponentsInChildren(false, result); }
 
         static void Collect(GameObject go, Type t, bool inactive, List<Component> list)
         {
@@ -181,7 +160,7 @@ namespace UnityEngine
             foreach (Transform child in go.transform.m_children.ToArray()) Collect(child.gameObject, t, inactive, list);
         }
 
-        public Component GetComponentInParent(Type t, bool includeInactive)
+        Component GetComponentInParent(Type t, bool includeInactive)
         {
             for (Transform cur = transform; cur != null; cur = cur.parent)
             {
@@ -193,25 +172,12 @@ namespace UnityEngine
         }
         public Component GetComponentInParent(Type t) { return GetComponentInParent(t, false); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return (T)(object)GetComponentInParent(typeof(T), includeInactive); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            for (Transform cur = transform; cur != null; cur = cur.parent)
-                if (includeInactive || cur.gameObject.activeInHierarchy) list.AddRange(cur.gameObject.GetComponents(typeof(T)));
-            return Cast<T>(list.ToArray());
-        }
 
         static T[] Cast<T>(Component[] all)
         {
             var r = new T[all.Length];
             for (int i = 0; i < all.Length; i++) r[i] = (T)(object)all[i];
             return r;
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in s_all) if (go.name == name && go.activeInHierarchy) return go;
-            return null;
         }
 
         internal void DestroyTree()
@@ -256,26 +222,16 @@ namespace UnityEngine
         public GameObject gameObject { get { return m_gameObject; } }
         public Transform transform { get { return m_gameObject == null ? null : m_gameObject.transform; } }
         public override string name { get { return m_gameObject == null ? "" : m_gameObject.name; } set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag { get { return m_gameObject.tag; } set { m_gameObject.tag = value; } }
-        public bool CompareTag(string t) { return m_gameObject.CompareTag(t); }
 
         public Component GetComponent(Type t) { return m_gameObject.GetComponent(t); }
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
-        public bool TryGetComponent<T>(out T c) { return m_gameObject.TryGetComponent(out c); }
-        public Component[] GetComponents(Type t) { return m_gameObject.GetComponents(t); }
         public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
-        public Component GetComponentInChildren(Type t) { return m_gameObject.GetComponentInChildren(t); }
         public Component GetComponentInChildren(Type t, bool includeInactive) { return m_gameObject.GetComponentInChildren(t, includeInactive); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
-        public Component[] GetComponentsInChildren(Type t) { return m_gameObject.GetComponentsInChildren(t); }
         public Component[] GetComponentsInChildren(Type t, bool includeInactive) { return m_gameObject.GetComponentsInChildren(t, includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { m_gameObject.GetComponentsInChildren(includeInactive, result); }
-        public void GetComponentsInChildren<T>(List<T> result) { m_gameObject.GetComponentsInChildren(result); }
         public Component GetComponentInParent(Type t) { return m_gameObject.GetComponentInParent(t); }
-        public Component GetComponentInParent(Type t, bool includeInactive) { return m_gameObject.GetComponentInParent(t, includeInactive); }
         public T GetComponentInParent<T>(bool includeInactive = false) { return m_gameObject.GetComponentInParent<T>(includeInactive); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { return m_gameObject.GetComponentsInParent<T>(includeInactive); }
 
         internal virtual void DestroyComponent()
         {
