@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace EnhancedValheimVRM
 {
-    [BepInPlugin("com.rawrtastic.plugins.enhancedvalheimvrm", "EnhancedValheimVRM", "1.0.0")]
+    [BepInPlugin("com.rawrtastic.plugins.enhancedvalheimvrm", "Avatar", "1.0.0")]
     public class VrmPlugin : BaseUnityPlugin { }
 
     public class OutfitDefinition

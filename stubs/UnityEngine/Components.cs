@@ -207,6 +207,8 @@ namespace UnityEngine
     }
     public class ScriptableObject : Object { }
 
+    public class Sprite : Object { }
+
     public class Texture2D : Object
     {
         public int applied;
