@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace VanillaFix.Tests
@@ -63,7 +65,7 @@ namespace VanillaFix.Tests
         [Fact]
         public void SettingStillAtTheOldDefaultIsRaised()
         {
-            const string old = "[01 - Unload After Travel]\n\n# Setting type: Single\n# Default value: 0\nMinimum teleport distance = ";
+            const string old = "[01 - Unload After Travel]\n\n# Setting type: Single\n# Default value: 0\n# Acceptable value range: From 0 to 20000\nMinimum teleport distance = ";
             using (var w = new World(old + "0\n"))
             {
                 Assert.Contains("Minimum teleport distance = 1000", File.ReadAllText(w.CfgPath));
@@ -88,6 +90,29 @@ namespace VanillaFix.Tests
                 string reload = w.Log.Single(l => l.Contains("Config reloaded. Modules on: "));
                 Assert.DoesNotContain("Sound Voices", reload);
                 Assert.Equal(1, w.Count("Sound Voices: Unity keeps playing up to 64 sounds at once until the game is started again."));
+            }
+        }
+
+        [Fact]
+        public void AModuleThatThrowsIsLoggedOnceAMinuteAndTheOthersRunOn()
+        {
+            using (var w = new World())
+            {
+                WorldGenerator.instance = new WorldGenerator { m_biomeAt = (x, z) => { throw new InvalidOperationException("no world yet"); } };
+                var piece = new GameObject("Wall(Clone)").AddComponent<WearNTear>();
+                piece.m_addPreSnow = true;
+                WearNTear.s_allInstances.Add(piece);
+                var cm = CinematicsManager.s_instance = new GameObject("Cinematics").AddComponent<CinematicsManager>();
+                cm.m_videos.Add(new CinematicsManager.VideoEntry { m_name = "$biome_swamp" });
+                for (int i = 0; i < 90; i++)
+                {
+                    piece.m_createTime = Time.time;
+                    w.Frames(1, 1f);
+                    if (i == 30) CinematicsManager.m_dreamCinematic = "Swamp";
+                }
+                Assert.Equal(2, w.Count("[Warning:Vanilla Fix] Location Load Grace: System.InvalidOperationException: no world yet"));
+                Assert.Equal("$biome_swamp", CinematicsManager.m_dreamCinematic);
+                CinematicsManager.m_dreamCinematic = null;
             }
         }
     }
