@@ -111,9 +111,20 @@ namespace VanillaFix.Tests
                 var anim = new GameObject("Avatar").AddComponent<VrmAnimator>();
                 anim._visEquipment = vis;
                 anim._player = player;
-                var spine = new GameObject("Spine").transform;
-                spine.SetParent(player.transform, false);
+                Transform spine = Bone("Spine", player.transform), head = Bone("Head", player.transform);
                 spine.localPosition = new Vector3(0f, 1.2f, 0f);
+                spine.localRotation = Quaternion.Euler(0f, 90f, 0f);
+                // The Player prefab's helmet point sits turned under its "Head".
+                ZNetScene.instance = new GameObject("ZNetScene").AddComponent<ZNetScene>();
+                var prefab = new GameObject("Player");
+                ZNetScene.instance.m_prefabs.Add(prefab);
+                Transform point = Bone("Helmet", Bone("Head", prefab.transform));
+                point.localRotation = Quaternion.Euler(0f, 0f, 90f);
+                prefab.AddComponent<VisEquipment>().m_helmet = point;
+                GameObject helmet = Armor("HelmetDverger(Clone)", spine, new Vector3(0f, 0.5f, 0.1f));
+                helmet.transform.localRotation = Quaternion.Euler(10f, 0f, 0f);
+                vis.m_helmetItemInstance = helmet;
+                Transform lamp = helmet.transform.Find("Glow");
                 GameObject hidden = Armor("ArmorDvergerChest(Clone)", spine, new Vector3(0f, 0.1f, 0.2f));
                 GameObject shown = Armor("ArmorCapeChest(Clone)", spine, Vector3.zero);
                 Transform glow = hidden.transform.Find("Glow"), spare = hidden.transform.Find("Spare");
@@ -122,6 +133,7 @@ namespace VanillaFix.Tests
                 vis.m_chestItemInstances.Add(shown);
                 Vector3 at = glow.position;
                 hidden.SetActive(false);
+                helmet.SetActive(false);
                 w.Frames(2);
 
                 Transform holder = glow.parent;
@@ -136,6 +148,17 @@ namespace VanillaFix.Tests
                 PlayerLoopSystem[] late = LateSteps();
                 int after = System.Array.FindIndex(late, s => s.type == typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)) + 1;
                 Assert.Equal("VanillaFix.ArmorLights+Step", late[after].type.FullName);
+                // Each frame, after the late update copied the helmet's own pose onto its holder,
+                // the step turns the holder with the vanilla head and sets it where the helmet sits on it.
+                for (int f = 1; f <= 3; f++)
+                {
+                    head.localRotation = Quaternion.Euler(0f, 30f * f, 0f);
+                    w.Frames(1);
+                    Quaternion on = head.rotation * point.localRotation;
+                    Assert.Equal(0f, Quaternion.Angle(on * helmet.transform.localRotation, lamp.parent.rotation));
+                    Assert.Equal(Quaternion.Inverse(spine.rotation) * on * helmet.transform.localPosition, lamp.parent.localPosition);
+                }
+                Assert.Equal(1, w.Count("Hidden Armor Lights: the helmet on the avatar's head is turned 120 degrees from the vanilla head; its lights follow the vanilla head."));
 
                 hidden.SetActive(true);
                 w.Frames(1);
@@ -150,6 +173,7 @@ namespace VanillaFix.Tests
                 w.Frames(5 * 60 + 10);
                 Assert.Same(hidden.transform, glow.parent);
                 Assert.Equal(new Vector3(0f, 0.3f, 0f), glow.localPosition);
+                Assert.Same(helmet.transform, lamp.parent);
                 Assert.DoesNotContain(LateSteps(), s => s.type != null && s.type.FullName == "VanillaFix.ArmorLights+Step");
                 Assert.DoesNotContain(Object.FindObjectsOfType<GameObject>(), g => g.name.StartsWith("VanillaFix Hidden Armor Lights"));
             }
@@ -168,6 +192,13 @@ namespace VanillaFix.Tests
                 light.transform.localPosition = new Vector3(0f, 0.3f, 0f);
             }
             return armor;
+        }
+
+        static Transform Bone(string name, Transform parent)
+        {
+            var bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            return bone;
         }
 
         static PlayerLoopSystem[] LateSteps()
