@@ -15,14 +15,11 @@ public partial class Character
 
 public partial class Player
 {
-    public bool m_teleporting;
     public Vector3 m_teleportFromPos;
     public Vector3 m_teleportTargetPos;
     public float m_stamina;
     public float m_eitr;
     public float m_guardianPowerCooldown;
-
-    public bool IsTeleporting() { return m_teleporting; }
 }
 
 public partial class MessageHud : MonoBehaviour
@@ -83,7 +80,6 @@ public partial class Location : MonoBehaviour
     public static readonly List<Location> s_allLocations = new List<Location>();
     public Transform m_interiorTransform;
     public bool m_useCustomInteriorTransform;
-
 }
 
 public partial class Teleport : MonoBehaviour { }
