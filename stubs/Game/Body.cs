@@ -69,18 +69,6 @@ public partial class GrapplingPoint : MonoBehaviour
     public float m_ttlSE;
 }
 
-// The registered prefabs, found by name.
-public partial class ZNetScene : MonoBehaviour
-{
-    public static ZNetScene instance { get; set; }
-    public readonly List<GameObject> m_prefabs = new List<GameObject>();
-
-    public GameObject GetPrefab(string name)
-    {
-        return m_prefabs.Find(p => p != null && p.name == name);
-    }
-}
-
 public struct GameVersion
 {
     public int m_major;

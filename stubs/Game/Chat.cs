@@ -5,15 +5,18 @@ using UnityEngine;
 public partial class Terminal : MonoBehaviour
 {
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    // The lines this terminal shows.
+    public readonly List<string> m_lines = new List<string>();
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
-    public partial class ConsoleEventArgs
+    public class ConsoleEventArgs
     {
         public string ArgsAll;
+        public Terminal Context;
     }
 
-    public partial class ConsoleCommand
+    public class ConsoleCommand
     {
         public string Command;
         public string Description;
@@ -28,6 +31,8 @@ public partial class Terminal : MonoBehaviour
             commands[command.ToLower()] = this;
         }
     }
+
+    public void AddString(string text) { m_lines.Add(text); }
 
     // Typed text such as "/seek Wood": the command found by its lower-case word runs with the
     // text after the word.

@@ -1,5 +1,5 @@
 // Stand-in for the game: what Auto Outfit and Hidden Armor Lights read of the player, the world,
-// the items, the worn equipment and the console with its typed commands.
+// the items and the worn equipment.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -80,17 +80,4 @@ public partial class VisEquipment : MonoBehaviour
     public int m_currentShoulderItemHash;
     public int m_currentUtilityItemHash;
     public int m_currentTrinketItemHash;
-}
-
-public partial class Terminal : MonoBehaviour
-{
-    // The lines this terminal shows.
-    public readonly List<string> m_lines = new List<string>();
-
-    public partial class ConsoleEventArgs
-    {
-        public Terminal Context;
-    }
-
-    public void AddString(string text) { m_lines.Add(text); }
 }

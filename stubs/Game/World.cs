@@ -103,11 +103,18 @@ public partial class ZNetView : MonoBehaviour
     public bool IsOwner() { return m_zdo != null && m_zdo.IsOwner(); }
 }
 
-// The loaded copies of network objects, and the prefabs by name hash.
+// The loaded copies of network objects, and the prefabs by name hash and by name.
 public partial class ZNetScene : MonoBehaviour
 {
+    public static ZNetScene instance { get; set; }
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    public readonly List<GameObject> m_prefabs = new List<GameObject>();
+
+    public GameObject GetPrefab(string name)
+    {
+        return m_prefabs.Find(p => p != null && p.name == name);
+    }
 }
 
 public partial class CreatureSpawner : MonoBehaviour { }

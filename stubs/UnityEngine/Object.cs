@@ -45,7 +45,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = (T)Instantiate((Object)original, null);
+            T copy = (T)Instantiate((Object)original);
             Transform t = copy is GameObject ? ((GameObject)(Object)copy).transform : ((Component)(Object)copy).transform;
             t.position = position;
             t.rotation = rotation;
@@ -54,11 +54,11 @@ namespace UnityEngine
 
         // Copies a game object (or a component's game object) with its children; each component's
         // fields are copied, and references into the copied tree point at the copies.
-        static Object Instantiate(Object original, Transform parent)
+        static Object Instantiate(Object original)
         {
             GameObject src = original is GameObject ? (GameObject)original : ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
-            GameObject copy = src.CloneTree(parent, map);
+            GameObject copy = src.CloneTree(null, map);
             copy.name = src.name + "(Clone)";
             foreach (var pair in map) if (pair.Value is Component && !(pair.Value is Transform)) ((Component)pair.Value).FixReferences(map);
             foreach (var pair in map) if (pair.Value is MonoBehaviour) ((MonoBehaviour)pair.Value).SendAwake();

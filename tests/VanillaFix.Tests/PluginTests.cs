@@ -112,7 +112,6 @@ namespace VanillaFix.Tests
                 }
                 Assert.Equal(2, w.Count("[Warning:Vanilla Fix] Location Load Grace: System.InvalidOperationException: no world yet"));
                 Assert.Equal("$biome_swamp", CinematicsManager.m_dreamCinematic);
-                CinematicsManager.m_dreamCinematic = null;
             }
         }
     }

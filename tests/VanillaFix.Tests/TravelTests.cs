@@ -231,7 +231,6 @@ namespace VanillaFix.Tests
                 w.Frames(1);
                 Assert.Equal("Black Forest", CinematicsManager.m_dreamCinematic);
                 Assert.Equal(1, w.Count("Sacrificial Stone Dreams: the stone's dream"));
-                CinematicsManager.m_dreamCinematic = null;
             }
         }
     }

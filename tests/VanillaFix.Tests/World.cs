@@ -58,7 +58,7 @@ namespace VanillaFix.Tests
                     object v = f.GetValue(null);
                     if (v is IList && !(v is Array)) ((IList)v).Clear();
                     else if (v is IDictionary) ((IDictionary)v).Clear();
-                    else if ((v is UnityEngine.Object || (v != null && v.GetType().Assembly == t.Assembly && !v.GetType().IsValueType)) && !f.IsInitOnly) f.SetValue(null, null);
+                    else if ((v is UnityEngine.Object || v is string || (v != null && v.GetType().Assembly == t.Assembly && !v.GetType().IsValueType)) && !f.IsInitOnly) f.SetValue(null, null);
                 }
             try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
         }
