@@ -48,6 +48,7 @@ public partial class ZNet : MonoBehaviour
 
 public partial class Hud : MonoBehaviour
 {
+    public static Hud instance { get; set; }
     public Component m_loadingScreen;
 }
 

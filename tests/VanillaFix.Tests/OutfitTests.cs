@@ -53,9 +53,15 @@ namespace VanillaFix.Tests
                 Assert.Contains("Base 1 - position = 100.0, 20.0, 50.0\n", file);
                 Assert.Contains("Base 1 - radius = 30\n", file);
                 Assert.Contains("Base 1 is set here with a radius of 30 m. Day: \"Winter\". Night: \"\".", chat.m_lines);
-                w.Frames(120);
+                // The hold time waits while the loading screen is up and counts from when it goes.
+                Hud.instance = new GameObject("Hud").AddComponent<Hud>();
+                Hud.instance.m_loadingScreen = new GameObject("Loading").transform;
+                w.Frames(600);
                 Assert.Equal("Casual", ctl.CurrentName);
-                w.Frames(75);
+                Hud.instance.m_loadingScreen.gameObject.SetActive(false);
+                w.Frames(180);
+                Assert.Equal("Casual", ctl.CurrentName);
+                w.Frames(30);
                 Assert.Equal("Winter", ctl.CurrentName);
                 Assert.True(w.Logged("Auto Outfit: \"Casual\" -> \"Winter\" (Base 1 - day)."));
 
@@ -77,7 +83,7 @@ namespace VanillaFix.Tests
                 Assert.Equal("Casual", ctl.CurrentName);
                 Assert.True(w.Logged("the outfit was changed to \"Casual\" by another way. It is kept until the rule changes (now Gear 2)."));
                 player.m_rightItem = null;
-                w.Frames(200);
+                w.Frames(215);
                 Assert.Equal("Winter", ctl.CurrentName);
 
                 chat.m_lines.Clear();
