@@ -426,9 +426,9 @@ namespace VanillaFix
                 {
                     object index = mSectorToIndex.Invoke(null, new object[] { x, z });
                     int sector = (int)Convert.ToUInt32(fSector.GetValue(index));
-                    // Sector 0 and indices outside the array are skipped, so an out-of-range zone
-                    // can never index past the array.
-                    if (sector <= 0 || sector >= all.Length) continue;
+                    // Indices outside the array are skipped, so an out-of-range zone can never
+                    // index past the array.
+                    if (sector < 0 || sector >= all.Length) continue;
                     IList objects = all.GetValue(sector) as IList;
                     if (objects != null) m_sectors.Add(objects);
                 }

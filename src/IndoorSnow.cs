@@ -570,13 +570,11 @@ namespace VanillaFix
         }
 
         /// <summary>
-        /// Drops all entries and cursors without resetting any material, so the next Scan starts
-        /// from the beginning.
+        /// Drops the loaded pieces' entries and cursors without resetting any material, so the next
+        /// Scan starts from the beginning. The placement ghost keeps its entry and applied state.
         /// </summary>
         private void Forget()
         {
-            m_ghost = null;
-            m_ghostPlain = 0;
             m_noted.Clear();
             m_notedIds.Clear();
             m_seen.Clear();
@@ -618,6 +616,8 @@ namespace VanillaFix
                     }
                 }
             }
+            m_ghost = null;
+            m_ghostPlain = 0;
             Forget();
         }
     }

@@ -569,7 +569,7 @@ namespace VanillaFix
                     // The index is read as unsigned and then cast. Values above int.MaxValue turn
                     // negative and are skipped, along with the others outside the array.
                     int index = (int)Convert.ToUInt32(fSector.GetValue(sector));
-                    if (index <= 0 || index >= infos.Length) continue;
+                    if (index < 0 || index >= infos.Length) continue;
                     IList list = infos.GetValue(index) as IList;
                     if (list != null) m_sectors.Add(list);
                 }

@@ -328,7 +328,7 @@ namespace VanillaFix
                             m_inStep.Remove(cj.C);
                             // Recorded as moving, so later frames confirm it or write the position
                             // again.
-                            m_moving[cj.C] = now - RetryInterval;
+                            m_moving[cj.C] = now;
                             moved++;
                             unsettled++;
                             // maxApart is in seconds and only feeds the log line.
@@ -369,7 +369,7 @@ namespace VanillaFix
                     // The skew is measured before the move, for the log.
                     int skew = Apart(cj.Src, ks.Src, samples);
                     MoveInStep(cj.Src, ks.Src, samples);
-                    m_moving[cj.C] = now - RetryInterval;
+                    m_moving[cj.C] = now;
                     moved++;
                     unsettled++;
                     maxApart = Mathf.Max(maxApart, (float)skew / clip.frequency);
@@ -657,8 +657,8 @@ namespace VanillaFix
                 {
                     object index = mSectorToIndex.Invoke(null, new object[] { x, z });
                     int sector = (int)Convert.ToUInt32(fSector.GetValue(index));
-                    // Indices outside 1 to Length - 1 are skipped.
-                    if (sector <= 0 || sector >= bySector.Length) continue;
+                    // Indices outside 0 to Length - 1 are skipped.
+                    if (sector < 0 || sector >= bySector.Length) continue;
 
                     var list = bySector.GetValue(sector) as IList;
                     if (list != null) m_sectors.Add(list);

@@ -35,6 +35,11 @@ namespace VanillaFix
         /// </summary>
         private float m_vanillaRadius = -1f;
         private UnityEngine.Object m_scene;
+        /// <summary>
+        /// The oven prefab last changed. It outlives its scene, so OnDisable can put it back at the
+        /// main menu.
+        /// </summary>
+        private GameObject m_prefab;
 
         private const string OvenPrefab = "piece_oven";
 
@@ -79,6 +84,7 @@ namespace VanillaFix
             {
                 object scene0 = R.Instance(tScene);
                 if (scene0 as Object != null) Apply(scene0, m_vanillaRadius, false);
+                else if (m_prefab != null) Set(m_prefab, m_vanillaRadius);
             }
             // Cleared so that turning the feature back on applies the setting again.
             m_scene = null;
@@ -123,6 +129,7 @@ namespace VanillaFix
             // With no oven prefab in this scene, nothing is recorded, so Run tries again on the
             // next tick.
             if (prefab == null) return false;
+            m_prefab = prefab;
 
             // Read before the first Set, because afterwards the prefab holds the new radius.
             if (m_vanillaRadius < 0f)

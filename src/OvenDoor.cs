@@ -41,6 +41,7 @@ namespace VanillaFix
         float m_nextTick;
 
         UnityEngine.Object m_scene;        // the scene the radius was last applied under
+        GameObject m_prefab;               // the oven prefab last changed, which outlives its scene
 
         public override string Title { get { return "Oven Door"; } }
         protected override string Section { get { return "11 - Oven Door"; } }
@@ -82,6 +83,9 @@ namespace VanillaFix
                 object scene = R.Instance(tScene);
                 if (scene as UnityEngine.Object != null)
                     Apply(scene, m_vanillaRadius, false);
+                // At the main menu there is no scene, but later worlds copy the prefab.
+                else if (m_prefab != null)
+                    Set(m_prefab, m_vanillaRadius, false);
             }
             m_scene = null;
             // Resetting these makes the radius apply again as soon as the module is turned back
@@ -119,6 +123,7 @@ namespace VanillaFix
         {
             GameObject o = mGetPrefab.Invoke(scene, new object[] { OvenPrefab }) as GameObject;
             if (o == null) return false;
+            m_prefab = o;
 
             // The measurement must come before the first Set on the prefab.
             if (m_vanillaRadius < 0f)

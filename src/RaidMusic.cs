@@ -712,7 +712,7 @@ namespace VanillaFix
                 {
                     object sec = mSectorToIndex.Invoke(null, new object[] { x, z });
                     int index = unchecked((int)Convert.ToUInt32(fSector.GetValue(sec)));
-                    if (index <= 0 || index >= bySector.Length)
+                    if (index < 0 || index >= bySector.Length)
                     {
                         continue;
                     }
