@@ -154,14 +154,15 @@ namespace VanillaFix.Tests
                 }
 
                 // Switched off at the main menu: the prefab outlives the scene, so it still gets the game's sphere back.
+                var trigger = prefab.GetComponentInChildren<SphereCollider>();
                 w.Set("11 - Oven Door", "Enabled", "true");
                 w.Frames(5 * 60 + 1);
-                Assert.Equal(0.8f, prefab.GetComponentInChildren<SphereCollider>().radius);
+                Assert.Equal(0.8f, trigger.radius);
                 ZNetScene.instance = null;
                 w.Set("11 - Oven Door", "Enabled", "false");
                 w.Frames(5 * 60 + 1);
-                Assert.Equal(new Vector3(0f, 0.5f, 1.4f), prefab.GetComponentInChildren<SphereCollider>().center);
-                Assert.Equal(2f, prefab.GetComponentInChildren<SphereCollider>().radius);
+                Assert.Equal(new Vector3(0f, 0.5f, 1.4f), trigger.center);
+                Assert.Equal(2f, trigger.radius);
             }
         }
 
