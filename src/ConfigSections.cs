@@ -23,11 +23,11 @@ namespace VanillaFix
                 string old = s.Substring(1);
                 // Matches a whole header line, allowing spaces and tabs around it and a trailing
                 // \r for CRLF files.
-                Regex old_header = new Regex(@"^[ \t]*\[" + Regex.Escape(old) + @"\][ \t]*(?=\r?$)", RegexOptions.Multiline);
-                if (!old_header.IsMatch(text)) continue;
+                Regex oldHeader = new Regex(@"^[ \t]*\[" + Regex.Escape(old) + @"\][ \t]*(?=\r?$)", RegexOptions.Multiline);
+                if (!oldHeader.IsMatch(text)) continue;
                 // Only the first such header is renamed. Spaces before it on that line are
                 // dropped.
-                text = old_header.Replace(text, "[" + s + "]", 1);
+                text = oldHeader.Replace(text, "[" + s + "]", 1);
                 renamed++;
             }
             return text;

@@ -42,8 +42,7 @@ namespace VanillaFix
         // logged, at most once a minute.
         public void Tick()
         {
-            bool now = Enabled;
-            if (!now)
+            if (!Enabled)
             {
                 // OnDisable runs only on the on-to-off switch, never on every off frame.
                 if (m_wasEnabled)

@@ -68,8 +68,7 @@ namespace VanillaFix
 
         public void Tick()
         {
-            bool enabled = Enabled;
-            if (!enabled)
+            if (!Enabled)
             {
                 // m_wasEnabled turns this into an on-to-off edge, so OnDisable runs once per
                 // switch-off and not every frame.

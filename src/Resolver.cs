@@ -648,7 +648,6 @@ namespace VanillaFix
             // One buffer is reused for every volume; Targets fills all four entries before any of
             // them is read.
             var target = new float[4];
-            int fixedCount = 0;
             for (int i = 0; i < instances.Count; i++)
             {
                 var wv = instances[i] as Component;
@@ -707,7 +706,6 @@ namespace VanillaFix
                 fOneDepth.SetValue(wv, flat ? cur[0] : -1f);
                 // Pushes the new depths to the volume's material.
                 mSetup.Invoke(wv, null);
-                fixedCount++;
                 if (m_log.Value)
                 {
                     Vector3 pos = wv.transform.position;

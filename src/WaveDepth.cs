@@ -38,14 +38,14 @@ static class Zdo
         // The flag is reset so a later call can retry once the type has loaded.
         if (t == null) { s_tried = false; return false; }   // may not be loaded yet
 
-        var pPrefab = R.Method(t, "GetPrefab");
-        var pPos    = R.Method(t, "GetPosition");
-        var pGetF   = R.Method(t, "GetFloat", typeof(int), typeof(float));
-        var pGetL   = R.Method(t, "GetLong",  typeof(int), typeof(long));
-        var pSetF   = R.Method(t, "Set", typeof(int), typeof(float));
-        var pSetL   = R.Method(t, "Set", typeof(int), typeof(long));
-        if (pPrefab == null || pPos == null || pGetF == null || pGetL == null ||
-            pSetF == null || pSetL == null) return false;
+        var mPrefab = R.Method(t, "GetPrefab");
+        var mPos    = R.Method(t, "GetPosition");
+        var mGetF   = R.Method(t, "GetFloat", typeof(int), typeof(float));
+        var mGetL   = R.Method(t, "GetLong",  typeof(int), typeof(long));
+        var mSetF   = R.Method(t, "Set", typeof(int), typeof(float));
+        var mSetL   = R.Method(t, "Set", typeof(int), typeof(long));
+        if (mPrefab == null || mPos == null || mGetF == null || mGetL == null ||
+            mSetF == null || mSetL == null) return false;
 
         try
         {
@@ -58,37 +58,37 @@ static class Zdo
             var inst = Expression.Convert(o, t);
 
             Prefab = Expression.Lambda<Func<object, int>>(
-                Expression.Call(inst, pPrefab), o).Compile();
+                Expression.Call(inst, mPrefab), o).Compile();
             Position = Expression.Lambda<Func<object, Vector3>>(
-                Expression.Call(inst, pPos), o).Compile();
+                Expression.Call(inst, mPos), o).Compile();
             GetFloat = Expression.Lambda<Func<object, int, float, float>>(
-                Expression.Call(inst, pGetF, k, f), o, k, f).Compile();
+                Expression.Call(inst, mGetF, k, f), o, k, f).Compile();
             GetLong = Expression.Lambda<Func<object, int, long, long>>(
-                Expression.Call(inst, pGetL, k, l), o, k, l).Compile();
+                Expression.Call(inst, mGetL, k, l), o, k, l).Compile();
             SetFloat = Expression.Lambda<Action<object, int, float>>(
-                Expression.Call(inst, pSetF, k, f), o, k, f).Compile();
+                Expression.Call(inst, mSetF, k, f), o, k, f).Compile();
             SetLong = Expression.Lambda<Action<object, int, long>>(
-                Expression.Call(inst, pSetL, k, l), o, k, l).Compile();
+                Expression.Call(inst, mSetL, k, l), o, k, l).Compile();
         }
         catch
         {
-            Prefab   = x => (int)pPrefab.Invoke(x, null);
-            Position = x => (Vector3)pPos.Invoke(x, null);
-            GetFloat = (x, key, d) => (float)pGetF.Invoke(x, new object[] { key, d });
-            GetLong  = (x, key, d) => (long)pGetL.Invoke(x, new object[] { key, d });
-            SetFloat = (x, key, v) => pSetF.Invoke(x, new object[] { key, v });
-            SetLong  = (x, key, v) => pSetL.Invoke(x, new object[] { key, v });
+            Prefab   = x => (int)mPrefab.Invoke(x, null);
+            Position = x => (Vector3)mPos.Invoke(x, null);
+            GetFloat = (x, key, d) => (float)mGetF.Invoke(x, new object[] { key, d });
+            GetLong  = (x, key, d) => (long)mGetL.Invoke(x, new object[] { key, d });
+            SetFloat = (x, key, v) => mSetF.Invoke(x, new object[] { key, v });
+            SetLong  = (x, key, v) => mSetL.Invoke(x, new object[] { key, v });
         }
 
         // IsOwner is optional. It stays null when it can't be found or built, so callers must
         // check it for null before use.
         try
         {
-            var pOwn = R.Method(t, "IsOwner");
+            var mOwner = R.Method(t, "IsOwner");
             var o = Expression.Parameter(typeof(object), "o");
-            if (pOwn != null)
+            if (mOwner != null)
                 IsOwner = Expression.Lambda<Func<object, bool>>(
-                    Expression.Call(Expression.Convert(o, t), pOwn), o).Compile();
+                    Expression.Call(Expression.Convert(o, t), mOwner), o).Compile();
         }
         catch { IsOwner = null; }
 
@@ -151,20 +151,20 @@ sealed class WaveDepth : Module
     {
         if (m_resolved) return true;
 
-        var oType = R.Type("WaterVolume");
-        var hType = R.Type("Heightmap");
-        if (oType == null || hType == null) return false;
+        var wvType = R.Type("WaterVolume");
+        var hmType = R.Type("Heightmap");
+        if (wvType == null || hmType == null) return false;
 
-        pInstances  = oType.GetProperty("Instances", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-        fHeightmap  = R.Field(oType, "m_heightmap");
-        fNormalized = R.Field(oType, "m_normalizedDepth");
-        fOneDepth   = R.Field(oType, "m_oneDepth");
-        fForceDepth = R.Field(oType, "m_forceDepth");
-        mSetup      = R.Method(oType, "SetupMaterial");
+        pInstances  = wvType.GetProperty("Instances", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+        fHeightmap  = R.Field(wvType, "m_heightmap");
+        fNormalized = R.Field(wvType, "m_normalizedDepth");
+        fOneDepth   = R.Field(wvType, "m_oneDepth");
+        fForceDepth = R.Field(wvType, "m_forceDepth");
+        mSetup      = R.Method(wvType, "SetupMaterial");
 
-        fHeights    = R.Field(hType, "m_heights");
-        fWidth      = R.Field(hType, "m_width");
-        fBuildData  = R.Field(hType, "m_buildData");
+        fHeights    = R.Field(hmType, "m_heights");
+        fWidth      = R.Field(hmType, "m_width");
+        fBuildData  = R.Field(hmType, "m_buildData");
         // m_baseHeights sits on the build-data type and is read by reflection from that field's
         // declared type.
         if (fBuildData != null) fBaseHeights = fBuildData.FieldType.GetField("m_baseHeights", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -205,7 +205,6 @@ sealed class WaveDepth : Module
         // hand.
         float w = Mathf.Clamp01(m_weight.Value);
         float[] target = new float[4];
-        int n = 0;
 
         for (int i = 0; i < list.Count; i++)
         {
@@ -248,7 +247,6 @@ sealed class WaveDepth : Module
             // Called after the array and the one-depth value have been written, so the material
             // picks up both.
             mSetup.Invoke(wv, null);
-            n++;
 
             if (m_log.Value)
             {
