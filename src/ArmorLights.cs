@@ -507,10 +507,10 @@ namespace VanillaFix
             {
                 // Inactive children are included here, but Add drops any with an inactive object
                 // between them and the armor.
-                ParticleSystem[] many = e.Armor.GetComponentsInChildren<ParticleSystem>(true);
-                for (int i = 0; i < many.Length; i++)
+                ParticleSystem[] particles = e.Armor.GetComponentsInChildren<ParticleSystem>(true);
+                for (int i = 0; i < particles.Length; i++)
                 {
-                    Add(found, many[i].transform, armor);
+                    Add(found, particles[i].transform, armor);
                 }
             }
             Light[] lights = e.Armor.GetComponentsInChildren<Light>(true);
