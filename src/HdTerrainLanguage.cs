@@ -102,18 +102,18 @@ namespace VanillaFix
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 : null;
 
-            string w = R.Missing(
+            string problem = R.Missing(
                 fSmall, "Minimap.m_biomeNameSmall",
                 mLocalize, "Localization.Localize(string)",
                 pText, "the label's text property");
             // LabelSaysNorth calls these members on instances and reads their results as strings,
             // so static members or non-string types are rejected.
-            if (w == null &&
+            if (problem == null &&
                 (fSmall.IsStatic || mLocalize.IsStatic ||
                  mLocalize.ReturnType != typeof(string) ||
                  pText.PropertyType != typeof(string) || !pText.CanRead))
-                w = "member shapes";
-            if (w != null) { Broken(w); return false; }
+                problem = "member shapes";
+            if (problem != null) { Broken(problem); return false; }
 
             m_flag = Shader.PropertyToID(Flag);
             m_resolved = true;
