@@ -278,7 +278,7 @@ namespace VanillaFix
             }
 
             // Pieces added since the last frame show up at the tail.
-            for (int i = count - 1; i >= 0 && i >= count - 4; i--)
+            for (int i = count - 1; i >= 0 && i >= count - TailPerFrame; i--)
                 Note(list[i] as Component, now);
         }
 
