@@ -245,7 +245,7 @@ namespace VanillaFix
                 return;
             }
             object zdoman = R.Instance(R.Type("ZDOMan"));
-            if (zdoman == null || (UnityEngine.Object)R.LocalPlayer() == null) return;   // no world, or no player, yet
+            if (zdoman == null || R.LocalPlayer() == null) return;   // no world, or no player, yet
 
             // A new scene instance means another world, so every prefab hash set is rebuilt before
             // any camp is looked at.
@@ -587,7 +587,7 @@ namespace VanillaFix
                 Component comp = instances.Contains(z) ? instances[z] as Component : null;
                 // A held fire with no instance counts as kept but is never written to, because
                 // ownership can't be checked without its view.
-                if ((UnityEngine.Object)comp == null) { kept++; continue; }   // the client hasn't built its copy of the piece
+                if (comp == null) { kept++; continue; }   // the client hasn't built its copy of the piece
                 // The player-base test comes before the owner check, so fires inside a base are
                 // counted as spared on every client.
                 if (InPlayerBase(p))
@@ -598,7 +598,7 @@ namespace VanillaFix
                 kept++;
                 if (!(bool)mIsOwner.Invoke(comp, null)) continue;   // someone else owns it
                 Component fire = comp.GetComponent(tFireplace);
-                if ((UnityEngine.Object)fire == null) continue;
+                if (fire == null) continue;
                 float max = Convert.ToSingle(fMaxFuel.GetValue(fire));
                 float fuel = Zdo.GetFloat(z, kFuel, 0f);
                 bool filling = fuel < max * below;
