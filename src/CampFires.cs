@@ -561,11 +561,11 @@ namespace VanillaFix
                     m_holders.Add(c.Spawners[i].Pos);
                     continue;
                 }
-                object q = fConnTarget.GetValue(conn);
+                object targetId = fConnTarget.GetValue(conn);
                 // A spawner that has spawned but whose creature is gone holds nothing and adds no
                 // position.
-                if ((bool)mIsNone.Invoke(q, null)) continue;   // no creature right now
-                object target = mGetZdo.Invoke(zdoman, new object[] { q });
+                if ((bool)mIsNone.Invoke(targetId, null)) continue;   // no creature right now
+                object target = mGetZdo.Invoke(zdoman, new object[] { targetId });
                 if (target == null) continue;
                 alive++;
                 m_holders.Add(Zdo.Position(target));
