@@ -787,10 +787,10 @@ namespace VanillaFix
             string rule = null;
             // rule is set by whichever of BedWanted or Wanted runs. A bed with no usable night
             // outfit in any base falls through to the normal rules.
-            string beds = staysInBed ? BedWanted(ctl, out rule) : null;
+            string wanted = staysInBed ? BedWanted(ctl, out rule) : null;
             // instant marks the bed rule, which skips both the black-screen wait and the hold
             // time.
-            bool instant = beds != null;
+            bool instant = wanted != null;
             if (!instant)
             {
                 // During a black screen the normal rules are not evaluated at all and the pending
@@ -800,7 +800,7 @@ namespace VanillaFix
                     m_wantName = null;
                     return;
                 }
-                beds = Wanted(player, ctl, out rule);
+                wanted = Wanted(player, ctl, out rule);
             }
             // has is what the controller shows now, read before any Apply in this tick.
             string has = mCurrent.Invoke(ctl, null) as string;
@@ -837,9 +837,9 @@ namespace VanillaFix
             // Nothing to do when no outfit is wanted or the wanted one is already shown. Updating
             // m_applied here also accepts an outfit that matches by chance, for example after
             // another mod set the same one.
-            if (beds == null || Same(has, beds))
+            if (wanted == null || Same(has, wanted))
             {
-                if (beds != null)
+                if (wanted != null)
                 {
                     m_applied = has;
                 }
@@ -861,9 +861,9 @@ namespace VanillaFix
                 // A new or different wanted name starts the count and returns. The outfit is
                 // applied on a later tick only if the same name, compared trimmed and
                 // case-insensitive, is still wanted.
-                if (m_wantName == null || !Same(m_wantName, beds))
+                if (m_wantName == null || !Same(m_wantName, wanted))
                 {
-                    m_wantName = beds;
+                    m_wantName = wanted;
                     m_wantRule = rule;
                     m_wantSince = now;
                     return;
@@ -886,16 +886,16 @@ namespace VanillaFix
             m_wantName = null;
             // The controller's bool result decides success. A false result is warned about once
             // per outfit name.
-            bool equipped = (bool) mApply.Invoke(ctl, new object[] { beds });
+            bool equipped = (bool) mApply.Invoke(ctl, new object[] { wanted });
             if (!equipped)
             {
-                WarnOnce("apply:" + beds, "Auto Outfit: EnhancedValheimVRM did not accept the outfit \"" + beds + "\".");
+                WarnOnce("apply:" + wanted, "Auto Outfit: EnhancedValheimVRM did not accept the outfit \"" + wanted + "\".");
                 return;
             }
             // The name the controller reports after Apply becomes the reference for detecting
             // outside changes. The requested name is used when the controller reports none.
             string shown = mCurrent.Invoke(ctl, null) as string;
-            m_applied = shown ?? beds;
+            m_applied = shown ?? wanted;
             if (m_effect.Value)
             {
                 Effect(player);
@@ -1368,11 +1368,11 @@ namespace VanillaFix
             {
                 return false;
             }
-            string base_world = (m_baseWorld[i].Value ?? "").Trim();
-            if (base_world.Length > 0)
+            string baseWorld = (m_baseWorld[i].Value ?? "").Trim();
+            if (baseWorld.Length > 0)
             {
                 // A null world fails every base that is bound to a world.
-                if (world == null || !String.Equals(base_world, world.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (world == null || !String.Equals(baseWorld, world.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }
