@@ -1218,15 +1218,15 @@ namespace VanillaFix
             // The trimmed text is cached with its parse, so an unchanged setting is parsed once.
             // Editing the config or using the chat command changes the text and causes a new
             // parse.
-            string now = (m_gearItems[i].Value ?? "").Trim();
-            if (now == m_gearText[i])
+            string text = (m_gearItems[i].Value ?? "").Trim();
+            if (text == m_gearText[i])
             {
                 return m_gearNeeds[i];
             }
             // An empty setting is cached as unused.
-            if (now.Length == 0)
+            if (text.Length == 0)
             {
-                m_gearText[i] = now;
+                m_gearText[i] = text;
                 m_gearNeeds[i] = null;
                 return null;
             }
@@ -1239,11 +1239,11 @@ namespace VanillaFix
             }
             // From here the text counts as parsed even if an item fails below, so a bad entry is
             // warned about once and not parsed again until the text changes.
-            m_gearText[i] = now;
+            m_gearText[i] = text;
             m_gearNeeds[i] = null;
             List<HashSet<string>> needs = new List<HashSet<string>>();
             bool checkedAgain = false;
-            foreach (string part in now.Split(','))
+            foreach (string part in text.Split(','))
             {
                 // Bracketed notes are removed before lookup, so "SwordIron (note)" becomes
                 // "SwordIron". This matches how Noted writes items.
@@ -1311,12 +1311,12 @@ namespace VanillaFix
                     // Items with the same shown name share one key, whose set then holds all their
                     // codes.
                     string shown = mLocalize.Invoke(loc, new object[] { tokenName }) as string;
-                    string now = shown == null ? "" : shown.Trim();
-                    if (now.Length != 0)
+                    string name = shown == null ? "" : shown.Trim();
+                    if (name.Length != 0)
                     {
-                        shownByCode[code] = now;
+                        shownByCode[code] = name;
                         // Both the item code and the shown name find the item.
-                        Link(byName, now, code);
+                        Link(byName, name, code);
                     }
                 }
             }
