@@ -1263,8 +1263,7 @@ namespace VanillaFix
                 // One unknown item drops the whole set, not just that item.
                 if (codes == null)
                 {
-                    string key = "gear:" + i + ":" + item;
-                    WarnOnce(key, "Auto Outfit: \"" + item + "\" in \"Gear " + (i + 1) + " - items\" is not an item code or an item name. Gear set " + (i + 1) + " is skipped.");
+                    WarnOnce("gear:" + i + ":" + item, "Auto Outfit: \"" + item + "\" in \"Gear " + (i + 1) + " - items\" is not an item code or an item name. Gear set " + (i + 1) + " is skipped.");
                     return null;
                 }
                 needs.Add(codes);
