@@ -51,9 +51,9 @@ namespace VanillaFix
 		// the character.
 		public static void Damage(float[] values, float effective, float saved, bool ja, out string mine, out string ours)
 		{
-			float minS, maxS, minE, maxE, min0, max0;
-			Range(effective, out minS, out maxS);
-			Range(saved, out minE, out maxE);
+			float minNow, maxNow, minSaved, maxSaved, min0, max0;
+			Range(effective, out minNow, out maxNow);
+			Range(saved, out minSaved, out maxSaved);
 			Range(0f, out min0, out max0);
 
 			StringBuilder m = new StringBuilder();
@@ -64,8 +64,8 @@ namespace VanillaFix
 				if (base_ == 0f) continue;
 
 				int intBase = Mathf.RoundToInt(base_);
-				int now = Mathf.RoundToInt(base_ * minS), hiNow = Mathf.RoundToInt(base_ * maxS);
-				int then = Mathf.RoundToInt(base_ * minE), hiThen = Mathf.RoundToInt(base_ * maxE);
+				int now = Mathf.RoundToInt(base_ * minNow), hiNow = Mathf.RoundToInt(base_ * maxNow);
+				int then = Mathf.RoundToInt(base_ * minSaved), hiThen = Mathf.RoundToInt(base_ * maxSaved);
 				int noSkill = Mathf.RoundToInt(base_ * min0), hiNoSkill = Mathf.RoundToInt(base_ * max0);
 
 				m.Append(string.Format(DamageLine, s_labels[i], intBase, now, hiNow));
@@ -136,9 +136,9 @@ namespace VanillaFix
 			// shown figures. Example: bare 20, kept 0.835, actual 15 gives brackets 20, skill
 			// -3.3, effects -1.7.
 			double before = Round1(bare), after = Round1(bare * kept);
-			double out_ = Round1(actual);
-			ours = mine + " <color=yellow>(" + Number(held ? before : out_, percent) + unit + ")</color>";
-			if (held) ours += " " + Suffix(Signed(after - before), Signed(out_ - after), ja);
+			double now = Round1(actual);
+			ours = mine + " <color=yellow>(" + Number(held ? before : now, percent) + unit + ")</color>";
+			if (held) ours += " " + Suffix(Signed(after - before), Signed(now - after), ja);
 		}
 
 		private static double Round1(float v)
