@@ -518,8 +518,7 @@ namespace VanillaFix
 		/// </summary>
 		private float SavedLevel(object skills, object skill)
 		{
-			object data = fSkillData.GetValue(skills);
-			IDictionary dict = data as IDictionary;
+			IDictionary dict = fSkillData.GetValue(skills) as IDictionary;
 			if (dict == null || !dict.Contains(skill)) return 0f;
 
 			object info = dict[skill];
