@@ -171,12 +171,12 @@ namespace VanillaFix
         private Vector2 Shift(object gui)
         {
             var space = m_root.parent;
-            var col = fContainer.GetValue(gui) as RectTransform;
+            var container = fContainer.GetValue(gui) as RectTransform;
 
             var panel = fPlayer.GetValue(gui) as RectTransform;
             float bottom = float.MaxValue;
             Bottom(panel, space, ref bottom);
-            Bottom(col, space, ref bottom);
+            Bottom(container, space, ref bottom);
             // Neither the player panel nor the container is shown, so there is nothing to avoid.
             if (bottom == float.MaxValue) return Vector2.zero;
 
@@ -195,15 +195,15 @@ namespace VanillaFix
             // Straight down if that stays on the screen, or if no container is
             // open.
             float screen = ScreenBottom(space) + Edge;
-            if (textBottom + drop >= screen || !Open(col))
+            if (textBottom + drop >= screen || !Open(container))
                 return new Vector2(0f, drop);
 
             float lowest = float.MaxValue;
-            Bottom(col, space, ref lowest);
+            Bottom(container, space, ref lowest);
 
             // Otherwise to the right of the container, with its bottom at the
             // container's bottom or the screen's, whichever is higher.
-            float right = Right(col, space);
+            float right = Right(container, space);
             float left = Left(space) - m_shift.x;
             // x moves the left edge of the text, icon included, to Gap past the container's right
             // edge; y puts the text's bottom at the higher of the container's bottom and the
