@@ -33,15 +33,15 @@ namespace VanillaFix
         private bool Resolve()
         {
             if (m_resolved) return true;
-            Type hud = R.Type("MessageHud");
-            Type gui = R.Type("InventoryGui");
-            if (hud == null || gui == null) return false;
-            fHud = R.Field(hud, "m_instance");
-            fText = R.Field(hud, "m_messageText");
-            fGui = R.Field(gui, "m_instance");
-            fPlayer = R.Field(gui, "m_player");
-            fContainer = R.Field(gui, "m_container");
-            MethodInfo mVisible = R.Method(gui, "IsVisible");
+            Type tHud = R.Type("MessageHud");
+            Type tGui = R.Type("InventoryGui");
+            if (tHud == null || tGui == null) return false;
+            fHud = R.Field(tHud, "m_instance");
+            fText = R.Field(tHud, "m_messageText");
+            fGui = R.Field(tGui, "m_instance");
+            fPlayer = R.Field(tGui, "m_player");
+            fContainer = R.Field(tGui, "m_container");
+            MethodInfo mVisible = R.Method(tGui, "IsVisible");
             string missing = R.Missing(fHud, "MessageHud.m_instance", fText, "MessageHud.m_messageText", fGui, "InventoryGui.m_instance",
                 fPlayer, "InventoryGui.m_player", fContainer, "InventoryGui.m_container", mVisible, "InventoryGui.IsVisible()");
             if (missing != null) { Broken(missing); return false; }
@@ -121,8 +121,8 @@ namespace VanillaFix
             if (bottom == float.MaxValue) return 0f;
             m_text.GetWorldCorners(m_corners);
             float top = space.InverseTransformPoint(m_corners[1]).y - m_shift;
-            float f = bottom - Gap - top;
-            return f < 0f ? f : 0f;
+            float drop = bottom - Gap - top;
+            return drop < 0f ? drop : 0f;
         }
 
         private void Bottom(RectTransform panel, Transform space, ref float bottom)
