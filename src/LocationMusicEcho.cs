@@ -282,9 +282,9 @@ namespace VanillaFix
             heard.Copies = m_group.Count;
 
             // The copy heard is in step by definition.
-            Copy ks = m_playing[keep];
-            m_inStep.Add(ks.C);
-            m_moving.Remove(ks.C);
+            Copy kept = m_playing[keep];
+            m_inStep.Add(kept.C);
+            m_moving.Remove(kept.C);
 
             // A lone copy keeps its own volume and position.
             if (m_group.Count < 2)
@@ -314,17 +314,17 @@ namespace VanillaFix
             for (int j = 0; j < m_group.Count; j++)
             {
                 Copy cj = m_playing[m_group[j]];
-                if (ReferenceEquals(cj.C, ks.C)) continue;
+                if (ReferenceEquals(cj.C, kept.C)) continue;
 
                 float started;
                 if (m_inStep.Contains(cj.C))
                 {
                     if (check)
                     {
-                        int drift = Apart(cj.Src, ks.Src, samples);
+                        int drift = Apart(cj.Src, kept.Src, samples);
                         if (drift > tol)
                         {
-                            MoveInStep(cj.Src, ks.Src, samples);
+                            MoveInStep(cj.Src, kept.Src, samples);
                             m_inStep.Remove(cj.C);
                             // Recorded as moving, so later frames confirm it or write the position
                             // again.
@@ -346,7 +346,7 @@ namespace VanillaFix
                 {
                     // Once within tolerance the copy counts as in step and is no longer rewritten
                     // each frame.
-                    if (Apart(cj.Src, ks.Src, samples) <= tol)
+                    if (Apart(cj.Src, kept.Src, samples) <= tol)
                     {
                         m_moving.Remove(cj.C);
                         m_inStep.Add(cj.C);
@@ -356,7 +356,7 @@ namespace VanillaFix
                         unsettled++;
                         if (now - started >= RetryInterval)
                         {
-                            MoveInStep(cj.Src, ks.Src, samples);
+                            MoveInStep(cj.Src, kept.Src, samples);
                             m_moving[cj.C] = now;
                             // Counted on the Heard record and reported, then reset, when the group
                             // is next found fully in step.
@@ -367,8 +367,8 @@ namespace VanillaFix
                 else
                 {
                     // The skew is measured before the move, for the log.
-                    int skew = Apart(cj.Src, ks.Src, samples);
-                    MoveInStep(cj.Src, ks.Src, samples);
+                    int skew = Apart(cj.Src, kept.Src, samples);
+                    MoveInStep(cj.Src, kept.Src, samples);
                     m_moving[cj.C] = now;
                     moved++;
                     unsettled++;
@@ -379,7 +379,7 @@ namespace VanillaFix
             }
             // The loop skips the kept copy, so it is the only one left sounding, at the loudest
             // copy's level.
-            ks.Src.volume = loudest;
+            kept.Src.volume = loudest;
 
             // Logged when a copy had to be moved, and once more when all copies
             // are found in step again.
