@@ -414,8 +414,7 @@ namespace VanillaFix
         /// </summary>
         private static void MoveInStep(AudioSource copy, AudioSource heard, int samples)
         {
-            int at = Mathf.Clamp(heard.timeSamples, 0, Mathf.Max(0, samples - 1));
-            copy.timeSamples = at;
+            copy.timeSamples = Mathf.Clamp(heard.timeSamples, 0, Mathf.Max(0, samples - 1));
         }
 
         // The shortest way round when both loop the same clip, or nearly a
