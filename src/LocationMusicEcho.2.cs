@@ -257,9 +257,9 @@ namespace VanillaFix
             h.Frame = frame;
             h.Copies = m_group.Count;
 
-            Copy lead2 = m_playing[lead];
-            m_inStep.Add(lead2.C);
-            m_moving.Remove(lead2.C);
+            Copy leadCopy = m_playing[lead];
+            m_inStep.Add(leadCopy.C);
+            m_moving.Remove(leadCopy.C);
             // A lone copy is tracked, but its volume is left as it is.
             if (m_group.Count < 2) { m_heard[clip] = h; return; }
 
@@ -267,15 +267,15 @@ namespace VanillaFix
             // Tolerance in samples, at least 1. At 44100 Hz, 0.25 s is 11025 samples.
             int band = Mathf.Max(1, (int)(StepTolerance * clip.frequency));
             float now = Time.realtimeSinceStartup;
-            float loudest2 = 0f;
-            for (int j = 0; j < m_group.Count; j++) loudest2 = Mathf.Max(loudest2, m_playing[m_group[j]].Src.volume);
+            float maxVolume = 0f;
+            for (int j = 0; j < m_group.Count; j++) maxVolume = Mathf.Max(maxVolume, m_playing[m_group[j]].Src.volume);
 
             int moved = 0, settling = 0;
             float worst = 0f, left = 0f;
             for (int j = 0; j < m_group.Count; j++)
             {
                 Copy k = m_playing[m_group[j]];
-                if (ReferenceEquals(k.C, lead2.C)) continue;
+                if (ReferenceEquals(k.C, leadCopy.C)) continue;
                 float started;
                 // Copies in step are measured only on check frames. Drift beyond the band sends
                 // them back to moving.
@@ -283,10 +283,10 @@ namespace VanillaFix
                 {
                     if (check)
                     {
-                        int apart = Apart(k.Src, lead2.Src, samples);
+                        int apart = Apart(k.Src, leadCopy.Src, samples);
                         if (apart > band)
                         {
-                            MoveInStep(k.Src, lead2.Src, samples);
+                            MoveInStep(k.Src, leadCopy.Src, samples);
                             m_inStep.Remove(k.C);
                             // Stamped one interval in the past, so a copy still apart on the next
                             // frame has its position written again at once. Later repeats wait
@@ -302,13 +302,13 @@ namespace VanillaFix
                 else if (m_moving.TryGetValue(k.C, out started))
                 {
                     // A moving copy joins the in-step set as soon as it is within the band.
-                    if (Apart(k.Src, lead2.Src, samples) <= band) { m_moving.Remove(k.C); m_inStep.Add(k.C); }
+                    if (Apart(k.Src, leadCopy.Src, samples) <= band) { m_moving.Remove(k.C); m_inStep.Add(k.C); }
                     else
                     {
                         settling++;
                         if (now - started >= RetryInterval)
                         {
-                            MoveInStep(k.Src, lead2.Src, samples);
+                            MoveInStep(k.Src, leadCopy.Src, samples);
                             m_moving[k.C] = now;
                             h.Retries++;
                         }
@@ -318,8 +318,8 @@ namespace VanillaFix
                 {
                     // A copy seen for the first time is measured, then moved onto the lead's
                     // position.
-                    int apart = Apart(k.Src, lead2.Src, samples);
-                    MoveInStep(k.Src, lead2.Src, samples);
+                    int apart = Apart(k.Src, leadCopy.Src, samples);
+                    MoveInStep(k.Src, leadCopy.Src, samples);
                     m_moving[k.C] = now - RetryInterval;
                     moved++;
                     settling++;
@@ -328,7 +328,7 @@ namespace VanillaFix
                 // Every copy but the lead is muted on every frame, whatever its state.
                 k.Src.volume = 0f;
             }
-            lead2.Src.volume = loudest2;
+            leadCopy.Src.volume = maxVolume;
 
             if (m_log.Value)
             {
