@@ -557,8 +557,8 @@ namespace VanillaFix
         private void Sectors(object zdoman, Vector3 centre, float radius)
         {
             m_sectors.Clear();
-            Array infos = fBySector.GetValue(zdoman) as Array;
-            if (infos == null) return;
+            Array bySector = fBySector.GetValue(zdoman) as Array;
+            if (bySector == null) return;
             int minX = ZoneCoord(centre.x - radius), maxX = ZoneCoord(centre.x + radius);
             int minY = ZoneCoord(centre.z - radius), maxY = ZoneCoord(centre.z + radius);
             for (int x = minX; x <= maxX; x++)
@@ -569,8 +569,8 @@ namespace VanillaFix
                     // The index is read as unsigned and then cast. Values above int.MaxValue turn
                     // negative and are skipped, along with the others outside the array.
                     int index = (int)Convert.ToUInt32(fSector.GetValue(sector));
-                    if (index < 0 || index >= infos.Length) continue;
-                    IList list = infos.GetValue(index) as IList;
+                    if (index < 0 || index >= bySector.Length) continue;
+                    IList list = bySector.GetValue(index) as IList;
                     if (list != null) m_sectors.Add(list);
                 }
             }
