@@ -213,10 +213,10 @@ namespace VanillaFix
             string raid = RaidMusicName();
             // The frame's unscaled time step, capped at maximumDeltaTime so that a long stall
             // cannot finish a fade in one frame.
-            float now = Time.unscaledDeltaTime;
-            if (now > Time.maximumDeltaTime)
+            float dt = Time.unscaledDeltaTime;
+            if (dt > Time.maximumDeltaTime)
             {
-                now = Time.maximumDeltaTime;
+                dt = Time.maximumDeltaTime;
             }
             float rt = Time.realtimeSinceStartup;
             if (raid != null)
@@ -236,7 +236,7 @@ namespace VanillaFix
                 }
                 // Runs on every frame of the raid. Once the music is silent, it only keeps m_gain
                 // at zero.
-                FadeOut(now);
+                FadeOut(dt);
             }
             else
             {
@@ -248,7 +248,7 @@ namespace VanillaFix
                 }
                 if (m_waiting)
                 {
-                    FadeOut(now); // finish the fade before the returning track starts
+                    FadeOut(dt); // finish the fade before the returning track starts
                     // Also wait until the game no longer plays the raid track, or
                     // until the wait has taken too long.
                     if (m_gain <= 0f && (!RaidTrackCurrent() || rt - m_waitStart >= MaxWait))
@@ -270,7 +270,7 @@ namespace VanillaFix
                 {
                     // Fades back in, which happens only after PutBack has run. With the 3 s
                     // default, the gain rises by about 0.0056 a frame at 60 frames per second.
-                    m_gain = Mathf.MoveTowards(m_gain, 1f, now / Mathf.Max(0.1f, m_fadeIn.Value));
+                    m_gain = Mathf.MoveTowards(m_gain, 1f, dt / Mathf.Max(0.1f, m_fadeIn.Value));
                 }
                 if (!m_waiting && m_gain >= 1f) // nothing is being changed any more
                 {
