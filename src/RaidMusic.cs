@@ -620,15 +620,15 @@ namespace VanillaFix
             {
                 return;
             }
-            object zdo = R.Instance(tZdoMan);
+            object zdoman = R.Instance(tZdoMan);
             IDictionary instances = fInstances.GetValue(scene) as IDictionary;
-            if (zdo == null || instances == null)
+            if (zdoman == null || instances == null)
             {
                 return;
             }
             // The sector search covers a square around the player. Each object is then checked
             // against the actual reach.
-            Sectors(zdo, me, NetworkReach);
+            Sectors(zdoman, me, NetworkReach);
             for (int s = 0; s < m_sectors.Count; s++)
             {
                 IList objs = m_sectors[s];
@@ -639,10 +639,10 @@ namespace VanillaFix
                     {
                         // Only objects instantiated here are in m_instances. The others have no
                         // audio to fade.
-                        Component gone = instances.Contains(z) ? instances[z] as Component : null;
-                        if (gone != null)
+                        Component view = instances.Contains(z) ? instances[z] as Component : null;
+                        if (view != null)
                         {
-                            Add(gone.GetComponentsInChildren(tMusicLocation, true));
+                            Add(view.GetComponentsInChildren(tMusicLocation, true));
                         }
                     }
                 }
