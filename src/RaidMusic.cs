@@ -347,13 +347,13 @@ namespace VanillaFix
                 {
                     continue;
                 }
-                float clip = a.clip.length;
+                float clipLength = a.clip.length;
                 Mark mark;
                 // A mark is used only if it lies inside the clip and less than two clip lengths
                 // have passed since it was taken. For example, a 120 s clip marked at 40 s resumes
                 // at 40 s if the silence lasted under 240 s. Sources found after marking have no
                 // mark and start from 0.
-                if (m_marks.TryGetValue(m_sources[i], out mark) && Time.time - mark.At < clip * 2f && mark.Time < clip)
+                if (m_marks.TryGetValue(m_sources[i], out mark) && Time.time - mark.At < clipLength * 2f && mark.Time < clipLength)
                 {
                     a.time = Mathf.Max(0f, mark.Time);
                     same++;
