@@ -99,7 +99,7 @@ namespace VanillaFix
         /// </summary>
         private bool m_logOut;
         private string m_raidName;
-        private float m_outTime = 5f; // the raid track's own fade time, read at the start
+        private float m_outTime = DefaultRaidFade; // the raid track's own fade time, read at the start
         // Keeps the biome music down while the location music fades.
         private bool m_holding;
         /// <summary>
