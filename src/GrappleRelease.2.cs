@@ -65,10 +65,10 @@ namespace VanillaFix
         {
             if (m_resolved) return true;
             tPoint = R.Type("GrapplingPoint");
-            Type ch = R.Type("Character"), anim = R.Type("ZSyncAnimation"), se = R.Type("SEMan"),
+            Type ch = R.Type("Character"), anim = R.Type("ZSyncAnimation"), seman = R.Type("SEMan"),
                  status = R.Type("StatusEffect"), stats = R.Type("SE_Stats");
             tZNetScene = R.Type("ZNetScene");
-            if (tPoint == null || ch == null || anim == null || se == null || status == null || stats == null
+            if (tPoint == null || ch == null || anim == null || seman == null || status == null || stats == null
                 || tZNetScene == null) return false;
             fLocalGrappler = R.Field(tPoint, "m_localGrappler");
             fPointCharacter = R.Field(tPoint, "m_character");
@@ -80,7 +80,7 @@ namespace VanillaFix
             fTtl = R.Field(status, "m_ttl");
             fMaxFallSpeed = R.Field(stats, "m_maxMaxFallSpeed");
             mSetBool = R.Method(anim, "SetBool", typeof(string), typeof(bool));
-            mGetSE = R.Method(se, "GetStatusEffect", status);
+            mGetSE = R.Method(seman, "GetStatusEffect", status);
             mResetTime = R.Method(status, "ResetTime");
             mGetPrefab = R.Method(tZNetScene, "GetPrefab", typeof(string));
             string miss = R.Missing(fLocalGrappler, "GrapplingPoint.m_localGrappler", fPointCharacter, "GrapplingPoint.m_character",

@@ -136,14 +136,14 @@ namespace VanillaFix
         private void ReadPrefabs()
         {
             if (m_prefabTried) return;
-            object server = R.Instance(tZNetScene);
+            object scene = R.Instance(tZNetScene);
             // No scene yet: returning before m_prefabTried is set lets a later call try again.
-            if (server == null) return;
+            if (scene == null) return;
             m_prefabTried = true;
             string[] list = { "GrapplingPoint", "GrapplingPointSecondary" };
             for (int i = 0; i < list.Length; i++)
             {
-                var go = mGetPrefab.Invoke(server, new object[] { list[i] }) as GameObject;
+                var go = mGetPrefab.Invoke(scene, new object[] { list[i] }) as GameObject;
                 var point = go != null ? go.GetComponent(tPoint) : null;
                 if (point == null) continue;
                 // The status effect comes from the first prefab that has a point component; index
@@ -202,22 +202,22 @@ namespace VanillaFix
         {
             Animator anim = fAnimator.GetValue(player) as Animator;
             if (anim == null || !AnimHasBools(anim)) return;
-            bool bg = anim.GetBool(HashGrappling);
-            bool br = anim.GetBool(HashRepell);
-            if (!bg && !br) return;
+            bool hadGrappling = anim.GetBool(HashGrappling);
+            bool hadRepell = anim.GetBool(HashRepell);
+            if (!hadGrappling && !hadRepell) return;
             object sync = fZanim.GetValue(player);
             if (sync == null) return;
 
-            if (bg) mSetBool.Invoke(sync, m_argFalseG);
-            if (br) mSetBool.Invoke(sync, m_argFalseR);
+            if (hadGrappling) mSetBool.Invoke(sync, m_argFalseG);
+            if (hadRepell) mSetBool.Invoke(sync, m_argFalseR);
             // Clears coming back to back are retried more slowly and logged only once.
-            bool wide = now - m_lastClear < 0.5f;
-            m_retryAt = wide ? now + SlowRetry : 0f;
+            bool backToBack = now - m_lastClear < 0.5f;
+            m_retryAt = backToBack ? now + SlowRetry : 0f;
             m_lastClear = now;
-            if (m_log.Value && !wide)
-                Report(player, (bg ? "animator bool 'grappling'" : "") + (bg && br ? " and " : "") + (br ? "animator bool 'repell'" : ""));
+            if (m_log.Value && !backToBack)
+                Report(player, (hadGrappling ? "animator bool 'grappling'" : "") + (hadGrappling && hadRepell ? " and " : "") + (hadRepell ? "animator bool 'repell'" : ""));
             // A leftover 'repell' makes a repaired effect take the secondary prefab's ttl.
-            EndEffect(player, br);
+            EndEffect(player, hadRepell);
         }
 
         // A grapple status effect that is still on with no time left gets the prefab's ttl back,
@@ -245,14 +245,14 @@ namespace VanillaFix
             // Only x and z are reported, rounded to whole units with invariant culture so the
             // digits and sign read the same on every locale.
             Vector3 p = player.transform.position;
-            string coord = "no grappling hook point is left, but the game still had you hanging on one; cleared " + what
+            string message = "no grappling hook point is left, but the game still had you hanging on one; cleared " + what
                 + " at (" + p.x.ToString("0", CultureInfo.InvariantCulture) + ", " + p.z.ToString("0", CultureInfo.InvariantCulture) + ").";
             // The game's own notes say exactly this was fixed: seeing it afterwards on the
             // fixed version is worth more than the rest of the line.
             if (R.GameAtLeast(1, 0, 30))
-                Plugin.Log.LogWarning("Grapple Release: unexpected on game version 1.0.30 or later, where the game clears this itself - " + coord
+                Plugin.Log.LogWarning("Grapple Release: unexpected on game version 1.0.30 or later, where the game clears this itself - " + message
                     + " What you did just before shows a way in that is not known yet.");
-            else Plugin.Log.LogInfo("Grapple Release: " + coord);
+            else Plugin.Log.LogInfo("Grapple Release: " + message);
         }
     }
 }
