@@ -78,9 +78,9 @@ namespace VanillaFix
                 float t = angle * Mathf.Deg2Rad;
                 // Scales the horizontal part so that the new direction has length 1 and the given
                 // elevation.
-                float g = Mathf.Cos(t) / horiz;
+                float scale = Mathf.Cos(t) / horiz;
                 m_animator.SetLookAtPosition(head.position
-                    + new Vector3(dir.x * g, Mathf.Sin(t), dir.z * g) * 10f);
+                    + new Vector3(dir.x * scale, Mathf.Sin(t), dir.z * scale) * 10f);
             }
             catch (Exception ex)
             {
@@ -170,8 +170,7 @@ namespace VanillaFix
             {
                 // Slower path used when the expression tree fails to compile; the result is the
                 // same.
-                Func<object, T> fallback = delegate(object x) { return (T)field.GetValue(x); };
-                return fallback;
+                return delegate(object x) { return (T)field.GetValue(x); };
             }
         }
 

@@ -53,7 +53,6 @@ namespace VanillaFix
         // A compiled expression reading the private field; plain reflection if compiling fails.
         static Func<object, T> Getter<T>(FieldInfo f)
         {
-            Func<object, T> dynGetter = null;
             try
             {
                 ParameterExpression o = Expression.Parameter(typeof(object), "o");
@@ -64,7 +63,7 @@ namespace VanillaFix
                 return Expression.Lambda<Func<object, T>>(read, o).Compile();
             }
             catch (Exception) { } // expressions unavailable: reflection then
-            return dynGetter ?? (dynGetter = x => (T)f.GetValue(x));
+            return x => (T)f.GetValue(x);
         }
 
         bool Resolve()

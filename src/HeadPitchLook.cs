@@ -42,8 +42,8 @@ namespace VanillaFix
                 float rad = angle * Mathf.Deg2Rad;
                 // Scales the horizontal part to length cos(angle), so that with sin(angle) upward
                 // the direction is a unit vector. The target sits 10 units from the head.
-                float move = Mathf.Cos(rad) / flat;
-                m_animator.SetLookAtPosition(head.position + new Vector3(dir.x * move, Mathf.Sin(rad), dir.z * move) * 10f);
+                float scale = Mathf.Cos(rad) / flat;
+                m_animator.SetLookAtPosition(head.position + new Vector3(dir.x * scale, Mathf.Sin(rad), dir.z * scale) * 10f);
             }
             catch (Exception e)
             {
