@@ -82,8 +82,8 @@ namespace VanillaFix
             // Put back the game's own radius, or turning the feature off would leave the small one.
             if (m_resolved && m_vanillaRadius > 0f)
             {
-                object scene0 = R.Instance(tScene);
-                if (scene0 as Object != null) Apply(scene0, m_vanillaRadius, false);
+                object scene = R.Instance(tScene);
+                if (scene as Object != null) Apply(scene, m_vanillaRadius, false);
                 else if (m_prefab != null) Set(m_prefab, m_vanillaRadius);
             }
             // Cleared so that turning the feature back on applies the setting again.
@@ -124,8 +124,7 @@ namespace VanillaFix
         /// </summary>
         private bool Apply(object scene, float radius, bool on)
         {
-            object prefabObj = mGetPrefab.Invoke(scene, new object[] { OvenPrefab });
-            GameObject prefab = prefabObj as GameObject;
+            GameObject prefab = mGetPrefab.Invoke(scene, new object[] { OvenPrefab }) as GameObject;
             // With no oven prefab in this scene, nothing is recorded, so Run tries again on the
             // next tick.
             if (prefab == null) return false;

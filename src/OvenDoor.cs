@@ -121,14 +121,14 @@ namespace VanillaFix
 
         bool Apply(object scene, float radius, bool on)
         {
-            GameObject o = mGetPrefab.Invoke(scene, new object[] { OvenPrefab }) as GameObject;
-            if (o == null) return false;
-            m_prefab = o;
+            GameObject prefab = mGetPrefab.Invoke(scene, new object[] { OvenPrefab }) as GameObject;
+            if (prefab == null) return false;
+            m_prefab = prefab;
 
             // The measurement must come before the first Set on the prefab.
             if (m_vanillaRadius < 0f)
             {
-                SphereCollider s = Sphere(o);
+                SphereCollider s = Sphere(prefab);
                 if (s == null) { Broken("the oven's ProximityState trigger sphere"); return false; }
 
                 Vector3 doors;
@@ -139,7 +139,7 @@ namespace VanillaFix
                 m_vanillaRadius = s.radius;
                 m_vanillaCentre = s.center;
             }
-            Set(o, radius, on);
+            Set(prefab, radius, on);
 
             int loaded = 0;
             IList list = fAllPieces.GetValue(null) as IList;
