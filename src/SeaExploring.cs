@@ -204,13 +204,13 @@ namespace VanillaFix
             }
 
             Component player = R.LocalPlayer();
-            bool shipped = player != null && mGetLocalShip.Invoke(null, null) != null;
-            string weather = shipped ? CurrentWeather() : null;
+            bool onShip = player != null && mGetLocalShip.Invoke(null, null) != null;
+            string weather = onShip ? CurrentWeather() : null;
             // Weather is read only on a ship, so off a ship it is never foggy and the radius gets
             // restored.
             bool foggy = weather != null && m_fogNames.Contains(weather);
 
-            int state = shipped ? (foggy ? 1 : 0) : -1;
+            int state = onShip ? (foggy ? 1 : 0) : -1;
             if (m_log.Value && state != m_lastFogState && state >= 0)
             {
                 Plugin.Log.LogInfo("Sea Exploring: weather '" + weather + "', " + (foggy
@@ -234,7 +234,7 @@ namespace VanillaFix
             }
             Restore();
             // A radius of 0 turns the extra reveal off.
-            if (!shipped || m_radius.Value <= 0f)
+            if (!onShip || m_radius.Value <= 0f)
             {
                 return;
             }
@@ -296,7 +296,7 @@ namespace VanillaFix
             int r = Mathf.CeilToInt(m_radius.Value / pixel);
             bool changed = false;
             // The argument arrays are reused for every pixel's reflective call.
-            object[] angs = new object[2];
+            object[] heightArgs = new object[2];
             object[] posArg = new object[1];
             for (int y = py - r; y <= py + r; y++)
             {
@@ -329,9 +329,9 @@ namespace VanillaFix
                     bool water = Convert.ToInt32(mGetBiome.Invoke(world, posArg)) == Ocean;
                     if (!water)
                     {
-                        angs[0] = wx;
-                        angs[1] = wz;
-                        water = Convert.ToSingle(mGetHeight.Invoke(world, angs)) <= SeaLevel;
+                        heightArgs[0] = wx;
+                        heightArgs[1] = wz;
+                        water = Convert.ToSingle(mGetHeight.Invoke(world, heightArgs)) <= SeaLevel;
                     }
                     if (!water)
                     {
