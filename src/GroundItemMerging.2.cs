@@ -65,16 +65,16 @@ namespace VanillaFix
         bool Resolve()
         {
             if (m_resolved) return true;
-            Type id = R.Type("ItemDrop");
-            if (id == null) return false;
-            Type nview = R.Type("ZNetView");
+            Type tItemDrop = R.Type("ItemDrop");
+            if (tItemDrop == null) return false;
+            Type tZNetView = R.Type("ZNetView");
             tFish = R.Type("Fish");
-            fInstances = R.Field(id, "s_instances");
-            fHaveStacked = R.Field(id, "m_haveAutoStacked");
-            fNview = R.Field(id, "m_nview");
-            mAutoStack = R.Method(id, "AutoStackItems");
-            mIsValid = R.Method(nview, "IsValid");
-            mIsOwner = R.Method(nview, "IsOwner");
+            fInstances = R.Field(tItemDrop, "s_instances");
+            fHaveStacked = R.Field(tItemDrop, "m_haveAutoStacked");
+            fNview = R.Field(tItemDrop, "m_nview");
+            mAutoStack = R.Method(tItemDrop, "AutoStackItems");
+            mIsValid = R.Method(tZNetView, "IsValid");
+            mIsOwner = R.Method(tZNetView, "IsOwner");
             string miss = R.Missing(fInstances, "ItemDrop.s_instances", fHaveStacked, "ItemDrop.m_haveAutoStacked",
                     fNview, "ItemDrop.m_nview", mAutoStack, "ItemDrop.AutoStackItems", mIsValid, "ZNetView.IsValid", mIsOwner, "ZNetView.IsOwner");
             if (miss == null && fHaveStacked.FieldType != typeof(bool)) miss = "ItemDrop.m_haveAutoStacked (type)";

@@ -148,21 +148,21 @@ namespace VanillaFix
             if (list == null) return;
             object zn = R.Instance(tZNet);
             if (zn == null) return;
-            Vector3 midp = (Vector3)mRefPos.Invoke(zn, null);
-            int z0 = Zone(midp.x), z1 = Zone(midp.z);
+            Vector3 refPos = (Vector3)mRefPos.Invoke(zn, null);
+            int zoneX = Zone(refPos.x), zoneZ = Zone(refPos.z);
 
             int threshold = m_threshold.Value;
             // Without a Fish type every item is counted even when the setting is on.
             bool noFish = m_ignoreFish.Value && tFish != null;
             int total = list.Count;
-            int counted = 0, skippedFish = 0, showing = 0;
+            int counted = 0, skippedFish = 0, inRange = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 var c = list[i] as Component;
                 if (c == null) continue;
                 Vector3 p = c.transform.position;
-                if (Math.Abs(Zone(p.x) - z0) > ClassicReach || Math.Abs(Zone(p.z) - z1) > ClassicReach) continue;
-                showing++;
+                if (Math.Abs(Zone(p.x) - zoneX) > ClassicReach || Math.Abs(Zone(p.z) - zoneZ) > ClassicReach) continue;
+                inRange++;
                 if (noFish)
                 {
                     int id = c.GetInstanceID();
@@ -178,7 +178,7 @@ namespace VanillaFix
 
             // Vanilla threshold, fish counted and every loaded item in range: the game's own
             // rule gives the same result, so it is left alone.
-            if (threshold == VanillaThreshold && !noFish && showing == total)
+            if (threshold == VanillaThreshold && !noFish && inRange == total)
             {
                 if (m_held.Count > 0) ReleaseHeld();
                 m_state = -1;
@@ -199,7 +199,7 @@ namespace VanillaFix
             // logged on a later tick if it still holds.
             if (m_log.Value && want != m_lastLogged && now >= m_nextLog)
             {
-                Plugin.Log.LogInfo("Ground Item Merging: " + total + " ground items loaded, " + showing + " in the 5 x 5 zones around you"
+                Plugin.Log.LogInfo("Ground Item Merging: " + total + " ground items loaded, " + inRange + " in the 5 x 5 zones around you"
                     + (noFish ? " (" + counted + " without fish)" : "") + ", threshold " + threshold + (want == 1 ? ": merging allowed" : ": merging held back"));
                 m_lastLogged = want;
                 m_nextLog = now + 10f;
