@@ -90,10 +90,10 @@ namespace VanillaFix
             m_wanted = new HashSet<string>(StringComparer.Ordinal);
             foreach (string p in v.Split(','))
             {
-                string t = p.Trim();
-                if (t.Length > 0)
+                string name = p.Trim();
+                if (name.Length > 0)
                 {
-                    m_wanted.Add(t);
+                    m_wanted.Add(name);
                 }
             }
             // Locations seen under the old list are examined again against the new one.

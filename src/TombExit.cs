@@ -98,8 +98,8 @@ namespace VanillaFix
             string[] parts = value.Split(',');
             for (int i = 0; i < parts.Length; i++)
             {
-                string t = parts[i].Trim();
-                if (t.Length > 0) m_wanted.Add(t);
+                string name = parts[i].Trim();
+                if (name.Length > 0) m_wanted.Add(name);
             }
             // With a new list of names, locations skipped earlier may now match, so every loaded
             // location is looked at again.
@@ -140,17 +140,17 @@ namespace VanillaFix
                     // Only direct children count; a Teleport nested deeper is skipped even when it
                     // sits at the origin.
                     if (exit.parent != interior) continue;
-                    Vector3 l = exit.localPosition;
+                    Vector3 local = exit.localPosition;
                     // A 0.01 m tolerance on X and Z; height is not checked.
-                    if (Mathf.Abs(l.x) > 0.01f || Mathf.Abs(l.z) > 0.01f) continue;
+                    if (Mathf.Abs(local.x) > 0.01f || Mathf.Abs(local.z) > 0.01f) continue;
                     // Forward in the exit's own frame.
-                    exit.localPosition = l + exit.localRotation * Vector3.forward * Forward;
+                    exit.localPosition = local + exit.localRotation * Vector3.forward * Forward;
                     m_moved.Add(exit); // remembered so that disabling the module can move it back
                     if (m_log.Value)
                     {
-                        Vector3 zone = loc.transform.position;
+                        Vector3 pos = loc.transform.position;
                         Plugin.Log.LogInfo("Tomb Exit: " + R.PrefabName(loc.gameObject) + " ("
-                            + zone.x.ToString("0", CultureInfo.InvariantCulture) + ", " + zone.z.ToString("0", CultureInfo.InvariantCulture)
+                            + pos.x.ToString("0", CultureInfo.InvariantCulture) + ", " + pos.z.ToString("0", CultureInfo.InvariantCulture)
                             + "): exit moved " + Forward.ToString("0.#", CultureInfo.InvariantCulture) + " m into the entrance room");
                     }
                 }
