@@ -130,7 +130,7 @@ namespace VanillaFix
         {
             if (!Resolve()) return;
             Component p = ReflectionHelper.LocalPlayer();
-            bool teleporting = p != null && m_isTeleporting((object)p);
+            bool teleporting = p != null && m_isTeleporting(p);
             if (m_player != null)
             {
                 // This ends the hold when the teleport is over or the local player changed. It
