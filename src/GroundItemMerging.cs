@@ -155,7 +155,7 @@ namespace VanillaFix
             // Without a Fish type every item is counted even when the setting is on.
             bool noFish = m_ignoreFish.Value && tFish != null;
             int total = list.Count;
-            int counted = 0, skippedFish = 0, inRange = 0;
+            int counted = 0, inRange = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 var c = list[i] as Component;
@@ -169,7 +169,7 @@ namespace VanillaFix
                     bool fish;
                     // Each instance id costs one GetComponent; later runs read the cached answer.
                     if (!m_isFish.TryGetValue(id, out fish)) { fish = c.GetComponent(tFish) != null; m_isFish[id] = fish; }
-                    if (fish) { skippedFish++; continue; }
+                    if (fish) continue;
                 }
                 counted++;
             }
