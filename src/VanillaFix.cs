@@ -668,7 +668,7 @@ namespace VanillaFix
         /// Reused buffer for GetWorldCorners, which fills bottom-left, top-left, top-right,
         /// bottom-right, so index 1 is a top and index 0 a bottom corner.
         /// </summary>
-        private readonly Vector3[] m_c = new Vector3[4];
+        private readonly Vector3[] m_corners = new Vector3[4];
 
         /// <summary>How far the panel can still grow below its top edge, in the panel's own units.</summary>
         private float Room()
@@ -676,8 +676,8 @@ namespace VanillaFix
             // Without a screen rect nothing limits growth, so Layout always grows fully at scale
             // 1.
             if (m_screen == null) { return float.MaxValue; }
-            m_panel.GetWorldCorners(m_c);
-            float top = m_c[1].y;
+            m_panel.GetWorldCorners(m_corners);
+            float top = m_corners[1].y;
             if (m_haveRest && m_mover != null)
             {
                 // The panel top edge is wherever the moving parent is right now. The rest
@@ -687,8 +687,8 @@ namespace VanillaFix
                 // mover 200 units above rest at scale 1 lowers the measured top by 200.
                 top -= (m_mover.anchoredPosition.y - m_restY) * (p != null ? p.lossyScale.y : 1f);
             }
-            m_screen.GetWorldCorners(m_c);
-            float bottom = m_c[0].y;
+            m_screen.GetWorldCorners(m_corners);
+            float bottom = m_corners[0].y;
             Transform up = m_panel.parent;
             // Dividing by the parent's scale times the home scale gives unscaled panel units, the
             // same units as the heights Layout compares; a non-positive scale is taken as 1.
