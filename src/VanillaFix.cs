@@ -689,10 +689,10 @@ namespace VanillaFix
             }
             m_screen.GetWorldCorners(m_corners);
             float bottom = m_corners[0].y;
-            Transform up = m_panel.parent;
+            Transform parent = m_panel.parent;
             // Dividing by the parent's scale times the home scale gives unscaled panel units, the
             // same units as the heights Layout compares; a non-positive scale is taken as 1.
-            float scale = up != null ? up.lossyScale.y * m_homeScale.y : 1f;
+            float scale = parent != null ? parent.lossyScale.y * m_homeScale.y : 1f;
             if (scale <= 0f) { scale = 1f; }
             return (top - bottom) / scale - Margin;
         }
