@@ -409,7 +409,7 @@ namespace VanillaFix
                     // The log uses the box centre without the margin, shows its x and z, and gives
                     // the distance from there to the player's position.
                     Vector3 cc = c.bounds.center;
-                    Plugin.Log.LogInfo("Fire Warmth: " + R.PrefabName(((Component)a.transform.root).gameObject) +
+                    Plugin.Log.LogInfo("Fire Warmth: " + R.PrefabName(a.transform.root.gameObject) +
                         " (" + cc.x.ToString("0.0", CultureInfo.InvariantCulture) + ", " +
                         cc.z.ToString("0.0", CultureInfo.InvariantCulture) + ") still counted you as standing in it " +
                         Vector3.Distance(cc, me.transform.position).ToString("0", CultureInfo.InvariantCulture) +
