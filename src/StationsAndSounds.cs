@@ -458,15 +458,15 @@ namespace VanillaFix
         /// not the root itself.
         private static string Name(Transform t)
         {
-            var child = t;
-            while (child.parent != null && Generic(Clean(child.name)))
+            var shown = t;
+            while (shown.parent != null && Generic(Clean(shown.name)))
             {
-                child = child.parent;
+                shown = shown.parent;
             }
-            var n = Clean(child.name);
+            var n = Clean(shown.name);
             // For example, an object "SFX" under "lantern" in root "Mine(Clone)" gives "lantern
             // @Mine".
-            if (t.root != child)
+            if (t.root != shown)
             {
                 n = n + " @" + Clean(t.root.name);
             }
@@ -691,10 +691,10 @@ namespace VanillaFix
         /// Sources under a ship or a grappling point are left alone; the answer is cached per source.
         private bool Leave(AudioSource a, int id)
         {
-            bool l;
-            if (m_skip.TryGetValue(id, out l))
+            bool leave;
+            if (m_skip.TryGetValue(id, out leave))
             {
-                return l;
+                return leave;
             }
             // Clearing the whole cache above 4096 entries bounds its size. The answers are rebuilt
             // lazily.
@@ -702,15 +702,15 @@ namespace VanillaFix
             {
                 m_skip.Clear();
             }
-            l = false;
+            leave = false;
             // If neither ShipEffects nor GrapplingPoint resolved, tLeave is empty and no source is
             // ever left alone.
-            for (var i = 0; i < tLeave.Length && !l; i++)
+            for (var i = 0; i < tLeave.Length && !leave; i++)
             {
-                l = a.GetComponentInParent(tLeave[i]) != null;
+                leave = a.GetComponentInParent(tLeave[i]) != null;
             }
-            m_skip[id] = l;
-            return l;
+            m_skip[id] = leave;
+            return leave;
         }
 
         private void Forget()
@@ -796,24 +796,24 @@ namespace VanillaFix
             }
             // Sorting is by count descending, then by ordinal name, so the report order is stable.
             // Only the top six names are printed, followed by "+N kinds" for the rest.
-            var split = new List<KeyValuePair<string, int>>(m_names);
-            split.Sort((x, y) =>
+            var top = new List<KeyValuePair<string, int>>(m_names);
+            top.Sort((x, y) =>
             {
                 var c = y.Value.CompareTo(x.Value);
                 return c != 0 ? c : string.CompareOrdinal(x.Key, y.Key);
             });
             var sb = new StringBuilder();
-            for (var i = 0; i < split.Count && i < TopCount; i++)
+            for (var i = 0; i < top.Count && i < TopCount; i++)
             {
                 if (i > 0)
                 {
                     sb.Append(", ");
                 }
-                sb.Append(split[i].Key).Append(" x").Append(split[i].Value.ToString(CultureInfo.InvariantCulture));
+                sb.Append(top[i].Key).Append(" x").Append(top[i].Value.ToString(CultureInfo.InvariantCulture));
             }
-            if (split.Count > TopCount)
+            if (top.Count > TopCount)
             {
-                sb.Append(", +").Append((split.Count - TopCount).ToString(CultureInfo.InvariantCulture)).Append(" kinds");
+                sb.Append(", +").Append((top.Count - TopCount).ToString(CultureInfo.InvariantCulture)).Append(" kinds");
             }
             Plugin.Log.LogInfo("Sound Voices, last minute: at most " + m_mostInUse + " of " + m_limit + " voices in use, all in use in " +
                 m_fullTicks + " of " + m_ticks + " checks; far one-shot sounds stopped: " + m_oneShots + "; far loops stopped: at most " + m_mostLoops + ", now " + m_stopped.Count +
