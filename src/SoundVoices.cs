@@ -444,8 +444,8 @@ namespace VanillaFix
         private void NoteRestart()
         {
             if (m_notedStart) return;
-            int want = m_startVoices < 0 ? GameVoices : m_startVoices;
-            if (m_voices.Value == want) return;
+            int started = m_startVoices < 0 ? GameVoices : m_startVoices;
+            if (m_voices.Value == started) return;
             if (m_startVoices < 0 && m_voices.Value <= GameVoices) return;
             m_notedStart = true;
             Plugin.Log.LogInfo("Sound Voices: the number of sounds played at once changes at the next start of the game.");
