@@ -90,16 +90,16 @@ namespace VanillaFix
             {
                 Component station = snapshot[i] as Component;
                 if (station == null) continue;
-                UnityEngine.Collider box = fCollider.GetValue(station) as UnityEngine.Collider;
-                if (box == null) continue;
+                UnityEngine.Collider col = fCollider.GetValue(station) as UnityEngine.Collider;
+                if (col == null) continue;
 
-                float before = Radius(box);
+                float before = Radius(col);
                 // Called only for its effect on the station; the returned value is not used.
                 mGetExtensions.Invoke(station, null);
 
                 if (m_log.Value)
                 {
-                    float after = Radius(box);
+                    float after = Radius(col);
                     // Changes under 0.01 m are treated as float noise and not logged.
                     if (Mathf.Abs(after - before) >= 0.01f)
                     {
