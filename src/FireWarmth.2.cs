@@ -76,8 +76,8 @@ namespace VanillaFix
             }
 
             Type tArea = R.Type("EffectArea");
-            Type tCharTag = R.Type("Character");
-            if (tArea == null || tCharTag == null)
+            Type tCharacter = R.Type("Character");
+            if (tArea == null || tCharacter == null)
             {
                 return false;
             }
@@ -87,7 +87,7 @@ namespace VanillaFix
             fHeat = R.Field(tArea, "m_isHeatType");
             fSeHash = R.Field(tArea, "m_statusEffectHash");
             fCollider = R.Field(tArea, "m_collider");
-            fCharCollider = R.Field(tCharTag, "m_collider");
+            fCharCollider = R.Field(tCharacter, "m_collider");
 
             string missing = R.Missing(
                 fAll, "EffectArea.s_allAreas",
