@@ -25,7 +25,7 @@ namespace VanillaFix
     /// Changes the outfit of your avatar by what you hold, by place and by time of day.
     /// </summary>
     /// <remarks>
-    /// This is a bonus and changes your character. It needs «EnhancedValheimVRM» and asks its outfit controller to apply an outfit.
+    /// This is a bonus and changes your character. It needs <c>EnhancedValheimVRM</c> and asks its outfit controller to apply an outfit.
     /// </remarks>
     internal sealed class AutoOutfit : Module
     {
@@ -562,7 +562,7 @@ namespace VanillaFix
         // ----------------------------------------------------------------
 
         /// <summary>
-        /// Finds «Terminal.commands» and «Terminal.ConsoleCommand», the words that the game completes in its chat box.
+        /// Finds <c>Terminal.commands</c> and <c>Terminal.ConsoleCommand</c>, the words that the game completes in its chat box.
         /// </summary>
         private bool ResolveCommand()
         {
@@ -956,7 +956,7 @@ namespace VanillaFix
         /// <summary>
         /// Forgets the avatar and what was wanted for it.
         /// </summary>
-        /// <param name="controller">The outfit controller to remember, or «null» when only the remembered avatar is cleared</param>
+        /// <param name="controller">The outfit controller to remember, or <c>null</c> when only the remembered avatar is cleared</param>
         /// <param name="player">The player the remembered avatar belongs to</param>
         private void Forget(Component controller, Component player)
         {
@@ -1167,7 +1167,7 @@ namespace VanillaFix
         /// <summary>
         /// The item codes of what the avatar holds in the four hand slots.
         /// </summary>
-        /// <remarks>The codes are put in «m_carried», reused each time. The caller does not keep the HashSet.</remarks>
+        /// <remarks>The codes are put in <c>m_carried</c>, reused each time. The caller does not keep the HashSet.</remarks>
         private HashSet<string> Carried(Component player)
         {
             // Cleared first, so the set holds only this call's hands. Repeats across slots
@@ -1190,10 +1190,10 @@ namespace VanillaFix
         }
 
         /// <summary>
-        /// The item code of an item, or «null» without an item. An item with no item code or prefab is nothing here either.
+        /// The item code of an item, or <c>null</c> without an item. An item with no item code or prefab is nothing here either.
         /// </summary>
-        /// <param name="item">An «ItemDrop.ItemData», boxed as «object», or «null»</param>
-        /// <returns>The item code for «ObjectDB.GetItemPrefab», or «null» for an empty hand or an item without a prefab</returns>
+        /// <param name="item">An <c>ItemDrop.ItemData</c>, boxed as <c>object</c>, or <c>null</c></param>
+        /// <returns>The item code for <c>ObjectDB.GetItemPrefab</c>, or <c>null</c> for an empty hand or an item without a prefab</returns>
         private string Code(object item)
         {
             if (item == null)
@@ -1274,7 +1274,7 @@ namespace VanillaFix
         }
 
         /// <summary>
-        /// Reads «ObjectDB» to build the map from an item code or the localized name of an item to item codes, and the other way round.
+        /// Reads <c>ObjectDB</c> to build the map from an item code or the localized name of an item to item codes, and the other way round.
         /// </summary>
         private bool BuildNames()
         {
@@ -1389,7 +1389,7 @@ namespace VanillaFix
         }
 
         /// <summary>
-        /// The outfit name from a config entry when «EnhancedValheimVRM» has it, otherwise «null».
+        /// The outfit name from a config entry when <c>EnhancedValheimVRM</c> has it, otherwise <c>null</c>.
         /// </summary>
         private string Usable(Component ctl, ConfigEntry<string> entry)
         {
@@ -2034,7 +2034,7 @@ namespace VanillaFix
         /// </summary>
         private static readonly string[] s_effects = { "vfx_lootspawn", "sfx_lootspawn" };
 
-        // «Biome» in the config file -> «Heightmap.Biome» in English
+        // "Biome" in the config file -> "Heightmap.Biome" in English
         private static readonly string[] s_biomeKeys = { "Meadows", "Black Forest", "Swamp", "Mountain", "Plains", "Mistlands", "Ashlands", "Deep North", "Ocean" };
 
         /// <summary>

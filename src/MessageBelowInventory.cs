@@ -90,7 +90,7 @@ namespace VanillaFix
             return true;
         }
 
-        // Not used &mdash; the change has to be made after the game has laid the
+        // Not used — the change has to be made after the game has laid the
         // message out for this frame, which is what LateRun is for.
         protected override void Run() { }
 
@@ -118,7 +118,7 @@ namespace VanillaFix
         }
 
         // ------------------------------------------------------------------
-        // The message panel &mdash; the message text's parent, found again
+        // The message panel — the message text's parent, found again
         // whenever it changes.
         // ------------------------------------------------------------------
 

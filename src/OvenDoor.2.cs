@@ -9,7 +9,7 @@ namespace VanillaFix
 {
     /// <summary>
     /// Feature 11. The stone oven's doors open to anyone who comes within the trigger sphere of
-    /// its ``ProximityState``, 2 m in the game. This shrinks that sphere so only someone who comes
+    /// its ProximityState, 2 m in the game. This shrinks that sphere so only someone who comes
     /// close opens them, and leaves only your screen changed: the prefab every oven is
     /// instantiated from, and every oven that already exists. The client only, nobody else's.
     /// </summary>
@@ -151,7 +151,7 @@ namespace VanillaFix
                 {
                     Component piece = all[i] as Component;
                     if (piece == null) continue;
-                    // ''piece_oven(Clone)'', and only ovens.
+                    // "piece_oven(Clone)", and only ovens.
                     string name = piece.gameObject.name;
                     // Matches the exact name or a clone suffix, so pieces whose names merely start
                     // with the same text are skipped.
@@ -171,7 +171,7 @@ namespace VanillaFix
 
         private SphereCollider Sphere(GameObject oven)
         {
-            // The trigger that opens the doors: a ``ProximityState`` on a child, with a sphere on it.
+            // The trigger that opens the doors: a ProximityState on a child, with a sphere on it.
             Component prox = oven.GetComponentInChildren(tProximity, true);
             if (prox == null) return null;
             SphereCollider sphere = prox.GetComponent<SphereCollider>();
